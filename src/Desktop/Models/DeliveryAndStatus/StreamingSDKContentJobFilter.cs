@@ -6,18 +6,10 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus
     using Microsoft.Win32.SafeHandles;
     using IXVEVO.Models.DeliveryAndStatus;
     using IXVEVO.Models.DeliveryAndStatus.Events;
-    using IXVEVO.Models.DeliveryAndStatus.Content;
     using IXVEVO.Models.DeliveryAndStatus.Filter;
-    using IXVEVO.Models.DeliveryAndStatus.OCM;
     using IXVEVO.Models.Core;
-    using IXVEVO.Models.Core.Io;
-    using IXVEVO.Models.Creation;
     using IXVEVO.Models.Events;
     using IXVEVO.Models.Events.Interfaces;
-    using IXVEVO.Models.Notification;
-    using IXVEVO.Models.Core.WaitHandles;
-    using IXVEVO.Models.Transforms;
-    using IXVEVO.Models.Xml;
     using IXVEVO.Models.Properties;
     using IXVEVO.Models.Properties.Interfaces;
     using IXVEVO.Models.Cancellation;

@@ -3,20 +3,10 @@ using IXVEVO.Models.DeliveryAndStatus;
 using IXVEVO.Models.DeliveryAndStatus.Events;
 using IXVEVO.Models.DeliveryAndStatus.Interfaces;
 using IXVEVO.Models.DeliveryAndStatus.Delivery;
-using IXVEVO.Models.DeliveryAndStatus.OCM;
-using IXVEVO.Models.DeliveryAndStatus.OCMData;
 using IXVEVO.Models.DeliveryAndStatus.Delivery.Interfaces;
 using IXVEVO.Models.Core;
-using IXVEVO.Models.Core.Io;
-using IXVEVO.Models.Core.Enumerations;
-using IXVEVO.Models.Creation;
 using IXVEVO.Models.Events;
 using IXVEVO.Models.Events.Interfaces;
-using IXVEVO.Models.HPCheck;
-using IXVEVO.Models.HPCheck.Interfaces;
-using IXVEVO.Models.Notification;
-using IXVEVO.Models.Core.WaitHandles;
-using IXVEVO.Models.Transforms;
 using IXVEVO.Desktop.Models.EndPoints;
 
 namespace IXVEVO.DeliveryAndStatus.Desktop.Models.EndPoints

@@ -3,7 +3,6 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus.MTI
     using System.Security;
     using System.Security.Cryptography;
     using IXVEVO.Models.DeliveryAndStatus;
-    using IXVEVO.Models.DeliveryAndStatus.Content;
     using IXVEVO.Models.Core;
     using IXVEVO.Models.Properties;
     using IXVEVO.Models.DeliveryAndStatus.Delivery;

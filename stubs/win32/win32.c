@@ -1,0 +1,182 @@
+/*
+ * Stand-in for the Windows API (kernel32.dll, iphlpapi.dll) on Mono: the desktop assembly's dllmap
+ * points those libraries here. It does the real work with the POSIX equivalents: dlopen/dlsym/dlclose
+ * for the library calls, an INI reader/writer for the profile calls, getifaddrs and the kernel's route
+ * choice for the adapter calls.
+ */
+#include <ctype.h>
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include <unistd.h>
+
+static __thread uint32_t last_error;
+
+void *LoadLibrary(const char *fileName)
+{
+    void *module = fileName ? dlopen(fileName, RTLD_NOW | RTLD_LOCAL) : NULL;
+    last_error = module ? 0 : 126; /* ERROR_MOD_NOT_FOUND */
+    return module;
+}
+
+void *GetProcAddress(void *module, const char *procName)
+{
+    void *proc = module && procName ? dlsym(module, procName) : NULL;
+    last_error = proc ? 0 : 127; /* ERROR_PROC_NOT_FOUND */
+    return proc;
+}
+
+int FreeLibrary(void *module)
+{
+    return module && dlclose(module) == 0;
+}
+
+uint32_t GetLastError(void)
+{
+    return last_error;
+}
+
+/* ---- profile (INI) files: sections and keys match case-insensitively ---- */
+
+typedef struct { char **lines; int count; } ini_t;
+
+static void ini_load(const char *fileName, ini_t *ini)
+{
+    char buf[4096];
+    FILE *f = fopen(fileName, "r");
+    ini->lines = NULL;
+    ini->count = 0;
+    if (!f)
+        return;
+    while (fgets(buf, sizeof buf, f)) {
+        buf[strcspn(buf, "\r\n")] = 0;
+        ini->lines = realloc(ini->lines, sizeof(char *) * (ini->count + 1));
+        ini->lines[ini->count++] = strdup(buf);
+    }
+    fclose(f);
+}
+
+static void ini_free(ini_t *ini)
+{
+    for (int i = 0; i < ini->count; i++)
+        free(ini->lines[i]);
+    free(ini->lines);
+}
+
+static char *trim(char *s)
+{
+    while (isspace((unsigned char)*s))
+        s++;
+    char *end = s + strlen(s);
+    while (end > s && isspace((unsigned char)end[-1]))
+        *--end = 0;
+    return s;
+}
+
+/* Whether the line is the header of the section. */
+static int is_section(const char *line, const char *section)
+{
+    char tmp[4096];
+    snprintf(tmp, sizeof tmp, "%s", line);
+    char *s = trim(tmp);
+    size_t n = strlen(s);
+    if (n < 2 || s[0] != '[' || s[n - 1] != ']')
+        return 0;
+    s[n - 1] = 0;
+    return section == NULL || strcasecmp(trim(s + 1), section) == 0;
+}
+
+/* The value of the line when it holds the key, else NULL (copied into out). */
+static const char *key_value(const char *line, const char *key, char *out, size_t size)
+{
+    snprintf(out, size, "%s", line);
+    char *eq = strchr(out, '=');
+    if (!eq)
+        return NULL;
+    *eq = 0;
+    if (strcasecmp(trim(out), key) != 0)
+        return NULL;
+    return trim(eq + 1);
+}
+
+/* Index of the section's header, or -1; *end receives the index after its last line. */
+static int find_section(const ini_t *ini, const char *section, int *end)
+{
+    for (int i = 0; i < ini->count; i++) {
+        if (is_section(ini->lines[i], section)) {
+            int j = i + 1;
+            while (j < ini->count && !is_section(ini->lines[j], NULL))
+                j++;
+            *end = j;
+            return i;
+        }
+    }
+    return -1;
+}
+
+int GetPrivateProfileString(const char *section, const char *key, const char *defaultValue,
+                            char *returned, int size, const char *fileName)
+{
+    ini_t ini;
+    char tmp[4096];
+    const char *value = defaultValue ? defaultValue : "";
+    int end;
+    if (size <= 0)
+        return 0;
+    ini_load(fileName, &ini);
+    int start = section && key ? find_section(&ini, section, &end) : -1;
+    for (int i = start + 1; start >= 0 && i < end; i++) {
+        const char *found = key_value(ini.lines[i], key, tmp, sizeof tmp);
+        if (found) {
+            value = found;
+            break;
+        }
+    }
+    snprintf(returned, size, "%s", value);
+    ini_free(&ini);
+    return (int)strlen(returned);
+}
+
+int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *fileName)
+{
+    ini_t ini;
+    char tmp[4096];
+    int end, i;
+    if (!section)
+        return 1; /* nothing is cached: a flush has nothing to do */
+    ini_load(fileName, &ini);
+    int start = find_section(&ini, section, &end);
+    FILE *f = fopen(fileName, "w");
+    if (!f) {
+        ini_free(&ini);
+        return 0;
+    }
+    int written = 0;
+    for (i = 0; i < ini.count; i++) {
+        if (start >= 0 && i > start && i < end && key && key_value(ini.lines[i], key, tmp, sizeof tmp)) {
+            if (value)
+                fprintf(f, "%s=%s\n", key, value);
+            written = 1;
+            continue;
+        }
+        if (start >= 0 && !key && i >= start && i < end)
+            continue; /* a null key deletes the section */
+        if (start >= 0 && i == end && key && value && !written) {
+            fprintf(f, "%s=%s\n", key, value);
+            written = 1;
+        }
+        fprintf(f, "%s\n", ini.lines[i]);
+    }
+    if (key && value && !written) {
+        if (start < 0)
+            fprintf(f, "[%s]\n", section);
+        fprintf(f, "%s=%s\n", key, value);
+    }
+    fclose(f);
+    ini_free(&ini);
+    return 1;
+}

@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace IXVEVO.Tests
+{
+    /// <summary>
+    /// A temporary folder with helpers to write job INIs and packages into it.
+    /// </summary>
+    public sealed class TempFolder : IDisposable
+    {
+        public TempFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixvevo-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(Path);
+        }
+
+        public string Path { get; }
+
+        /// <summary>Writes a job INI with its content into the folder; returns the INI's path.</summary>
+        public string WriteJob(string folder, string name, byte[] content, params string[] configLines)
+        {
+            string contentFolder = Path + folder + "/";
+            Directory.CreateDirectory(contentFolder);
+            File.WriteAllBytes(contentFolder + name + ".bin", content);
+            string ini = contentFolder + name + ".ini";
+            var lines = new List<string>
+            {
+                "[Config]", "Name_t=" + name, "Uuid_t=" + Guid.NewGuid(), "ContentFolder_t=" + contentFolder,
+                "SourceFileName_t=" + name + ".bin", "PageCount_i=1"
+            };
+            lines.AddRange(configLines);
+            File.WriteAllLines(ini, lines);
+            return ini;
+        }
+
+        /// <summary>Writes a package of the job INIs.</summary>
+        public void WritePackage(string path, bool complete, params string[] jobInis)
+        {
+            var lines = new List<string> { "[Package]", "Uuid_t=" + Guid.NewGuid(), "Name_t=package" };
+            if (jobInis.Length > 0)
+            {
+                lines.Add("JobNames_t=" + string.Join(";", jobInis.Select((ini, i) => "Job" + i)));
+            }
+            if (complete)
+            {
+                lines.Add("PackageComplete_t=1");
+            }
+            lines.AddRange(jobInis.SelectMany((ini, i) => new[] { "[Job" + i + "]", "JobConfig_t=" + ini }));
+            File.WriteAllLines(path + ".tmp", lines);
+            File.Copy(path + ".tmp", path, true);
+            File.Delete(path + ".tmp");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Path, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The start (IXVEVO.Host.exe) run under Mono on a jobs folder, with a home folder (and so a registry) of its own.
+    /// </summary>
+    public sealed class HostProcess : IDisposable
+    {
+        private readonly Process _process;
+        private readonly string _registry;
+
+        /// <param name="registryValues">"key\name=value" DWORD values set under HKCU\Software\IXVEVO\IXVEVO Print Settings</param>
+        public HostProcess(string jobsFolder, string workFolder, params string[] registryValues)
+            : this(false, jobsFolder, workFolder, registryValues)
+        {
+        }
+
+        /// <param name="inTerminal">runs the start in a terminal (through script), where Ctrl+C can be pressed</param>
+        public HostProcess(bool inTerminal, string jobsFolder, string workFolder, params string[] registryValues)
+        {
+            _registry = workFolder + "home/.mono/registry/";
+            foreach (var group in registryValues.Select(v => v.Split('\\', '=')).GroupBy(v => v[0]))
+            {
+                string key = _registry + "CurrentUser/software/ixvevo/ixvevo print settings/" + group.Key.ToLowerInvariant() + "/";
+                Directory.CreateDirectory(key);
+                File.WriteAllText(key + "values.xml", "<values>" + string.Concat(group.Select(v =>
+                    "<value name=\"" + v[1] + "\" type=\"int\">" + v[2] + "</value>")) + "</values>");
+            }
+            string command = "mono IXVEVO.Host.exe '" + jobsFolder + "'";
+            var start = inTerminal ? new ProcessStartInfo("script", "-qfec \"" + command + "\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
+            start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["HOME"] = workFolder + "home";
+            _process = Process.Start(start);
+            Assert.Contains("Watching", _process.StandardOutput.ReadLine());
+        }
+
+        /// <summary>Presses Ctrl+C in the terminal; gives the exit code.</summary>
+        public int PressCtrlC()
+        {
+            _process.StandardInput.Write("\x03");
+            _process.StandardInput.Flush();
+            return WaitForExit();
+        }
+
+        /// <summary>Presses Enter; gives the exit code.</summary>
+        public int Stop()
+        {
+            _process.StandardInput.WriteLine();
+            return WaitForExit();
+        }
+
+        public int WaitForExit()
+        {
+            Assert.True(_process.WaitForExit(30000), "the start did not stop");
+            return _process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+            }
+            _process.Dispose();
+        }
+
+        /// <summary>Waits until the condition holds; false after the timeout.</summary>
+        public static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+}
