@@ -150,3 +150,64 @@ namespace IXVEVO.Tests
         }
     }
 }
+
+namespace IXVEVO.Tests
+{
+    using System.Collections.Concurrent;
+    using System.Threading.Tasks;
+    using IXVEVO.Desktop.Models.DeliveryAndStatus;
+    using IXVEVO.Models.Cancellation;
+    using IXVEVO.Models.Core;
+    using IXVEVO.Models.DeliveryAndStatus;
+    using IXVEVO.Models.Events.Interfaces;
+    using IXVEVO.Models.Observe.Interfaces;
+
+    /// <summary>
+    /// Builds jobs in this process through the factories the start registers, and records their events.
+    /// </summary>
+    public sealed class JobRecorder : IHPObserver<IEvent>
+    {
+        public readonly ConcurrentQueue<IEvent> Events = new ConcurrentQueue<IEvent>();
+        public readonly ConcurrentQueue<Exception> Errors = new ConcurrentQueue<Exception>();
+        public readonly ManualResetEventSlim Completed = new ManualResetEventSlim();
+
+        /// <summary>Builds the job of the INI (null when it cannot be built) and records its events.</summary>
+        public static ContentJob Build(string jobIni, JobRecorder recorder)
+        {
+            // As the start does: the native libraries lie beside the program.
+            AppSettings.HomeDirectory = System.IO.Path.GetDirectoryName(typeof(JobRecorder).Assembly.Location) + "/";
+            DesktopFactorySingleton.RegisterFactories();
+            using (var cancel = new CancelTokenSource())
+            {
+                var job = (ContentJob)new ContentJobFactory().CreateContentJobAsync(jobIni, cancel.Token, DeliveryPausedState.NotPaused).Result;
+                job?.Subscribe(recorder);
+                return job;
+            }
+        }
+
+        /// <summary>Runs the job to its end; gives its state.</summary>
+        public static ContentJobState Run(string jobIni, JobRecorder recorder = null)
+        {
+            recorder = recorder ?? new JobRecorder();
+            ContentJob job = Build(jobIni, recorder);
+            Task.Run(() => job.StartAsync());
+            Assert.True(recorder.Completed.Wait(20000), "the job did not end");
+            return job.State;
+        }
+
+        public void OnCompleted(IHPObservable<IEvent> observable)
+        {
+            Completed.Set();
+        }
+
+        public void OnError(Exception error, IHPObservable<IEvent> observable)
+        {
+            Errors.Enqueue(error);
+        }
+
+        public void OnNext(IEvent value, IHPObservable<IEvent> observable)
+        {
+            Events.Enqueue(value);
+        }
+    }
+}
