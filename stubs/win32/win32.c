@@ -4,14 +4,19 @@
  * for the library calls, an INI reader/writer for the profile calls, getifaddrs and the kernel's route
  * choice for the adapter calls.
  */
+#include <arpa/inet.h>
 #include <ctype.h>
 #include <dlfcn.h>
+#include <ifaddrs.h>
+#include <net/if.h>
+#include <netinet/in.h>
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/socket.h>
 #include <unistd.h>
 
 static __thread uint32_t last_error;
@@ -179,4 +184,102 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     fclose(f);
     ini_free(&ini);
     return 1;
+}
+
+/* ---- IP Helper: the adapters (one per interface with an IPv4 address) and the route's choice ---- */
+
+#define ERROR_BUFFER_OVERFLOW 111
+#define ERROR_NO_DATA 232
+#define ERROR_NOT_FOUND 1168
+
+typedef struct ip_addr_string {
+    struct ip_addr_string *Next;
+    char IpAddress[16];
+    char IpMask[16];
+    int32_t Context;
+} IP_ADDR_STRING;
+
+/* The layout of the managed IP_ADAPTER_INFO (ANSI strings, 4-byte BOOL and lease times). */
+typedef struct ip_adapter_info {
+    struct ip_adapter_info *Next;
+    int32_t ComboIndex;
+    char AdapterName[260];
+    char AdapterDescription[132];
+    uint32_t AddressLength;
+    uint8_t Address[8];
+    int32_t Index;
+    uint32_t Type;
+    uint32_t DhcpEnabled;
+    IP_ADDR_STRING *CurrentIpAddress;
+    IP_ADDR_STRING IpAddressList;
+    IP_ADDR_STRING GatewayList;
+    IP_ADDR_STRING DhcpServer;
+    int32_t HaveWins;
+    IP_ADDR_STRING PrimaryWinsServer;
+    IP_ADDR_STRING SecondaryWinsServer;
+    int32_t LeaseObtained;
+    int32_t LeaseExpires;
+} IP_ADAPTER_INFO;
+
+uint32_t GetAdaptersInfo(IP_ADAPTER_INFO *adapters, int64_t *bufferLength)
+{
+    struct ifaddrs *list, *a;
+    int count = 0;
+    if (getifaddrs(&list) != 0)
+        return ERROR_NO_DATA;
+    for (a = list; a; a = a->ifa_next)
+        if (a->ifa_addr && a->ifa_addr->sa_family == AF_INET)
+            count++;
+    int64_t needed = (int64_t)sizeof(IP_ADAPTER_INFO) * count;
+    if (count == 0 || !adapters || *bufferLength < needed) {
+        *bufferLength = needed;
+        freeifaddrs(list);
+        return count == 0 ? ERROR_NO_DATA : ERROR_BUFFER_OVERFLOW;
+    }
+    memset(adapters, 0, needed);
+    int i = 0;
+    for (a = list; a; a = a->ifa_next) {
+        if (!a->ifa_addr || a->ifa_addr->sa_family != AF_INET)
+            continue;
+        IP_ADAPTER_INFO *info = &adapters[i];
+        info->Next = ++i < count ? &adapters[i] : NULL;
+        snprintf(info->AdapterName, sizeof info->AdapterName, "%s", a->ifa_name);
+        snprintf(info->AdapterDescription, sizeof info->AdapterDescription, "%s", a->ifa_name);
+        info->Index = (int32_t)if_nametoindex(a->ifa_name);
+        info->ComboIndex = info->Index;
+        info->Type = (a->ifa_flags & IFF_LOOPBACK) ? 24 : 6; /* MIB_IF_TYPE_LOOPBACK, MIB_IF_TYPE_ETHERNET */
+        inet_ntop(AF_INET, &((struct sockaddr_in *)a->ifa_addr)->sin_addr, info->IpAddressList.IpAddress, 16);
+        if (a->ifa_netmask)
+            inet_ntop(AF_INET, &((struct sockaddr_in *)a->ifa_netmask)->sin_addr, info->IpAddressList.IpMask, 16);
+        info->CurrentIpAddress = &info->IpAddressList;
+    }
+    freeifaddrs(list);
+    return 0;
+}
+
+/* The interface whose address the kernel picks as the source for the destination (network byte order). */
+int32_t GetBestInterface(uint32_t destAddr, uint32_t *bestIfIndex)
+{
+    struct sockaddr_in dest = { .sin_family = AF_INET, .sin_port = htons(9) }, local;
+    socklen_t length = sizeof local;
+    struct ifaddrs *list, *a;
+    int32_t result = ERROR_NOT_FOUND;
+    dest.sin_addr.s_addr = destAddr;
+    int s = socket(AF_INET, SOCK_DGRAM, 0);
+    if (s < 0)
+        return ERROR_NOT_FOUND;
+    int routed = connect(s, (struct sockaddr *)&dest, sizeof dest) == 0 && getsockname(s, (struct sockaddr *)&local, &length) == 0;
+    close(s);
+    if (!routed || getifaddrs(&list) != 0)
+        return ERROR_NOT_FOUND;
+    for (a = list; a; a = a->ifa_next) {
+        if (a->ifa_addr && a->ifa_addr->sa_family == AF_INET &&
+            ((struct sockaddr_in *)a->ifa_addr)->sin_addr.s_addr == local.sin_addr.s_addr) {
+            *bestIfIndex = if_nametoindex(a->ifa_name);
+            result = 0;
+            break;
+        }
+    }
+    freeifaddrs(list);
+    return result;
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -208,6 +209,96 @@ namespace IXVEVO.Tests
         public void OnNext(IEvent value, IHPObservable<IEvent> observable)
         {
             Events.Enqueue(value);
+        }
+    }
+}
+
+namespace IXVEVO.Tests
+{
+    using System.Collections.Concurrent;
+    using System.Net;
+    using System.Net.Sockets;
+
+    /// <summary>
+    /// A raw TCP printer on the loopback address: keeps the bytes of each connection, and sends the
+    /// answer, if any, when the sender closed its side. A held printer accepts connections but reads
+    /// nothing until released.
+    /// </summary>
+    public sealed class Printer : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ManualResetEventSlim _reading;
+        public readonly ConcurrentQueue<byte[]> Jobs = new ConcurrentQueue<byte[]>();
+        public int Accepted;
+
+        public Printer(bool held = false, string answer = null)
+        {
+            _reading = new ManualResetEventSlim(!held);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = _listener.AcceptTcpClient();
+                        Interlocked.Increment(ref Accepted);
+                        new Thread(() => Serve(client, answer)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public int Port { get; }
+
+        public string Address
+        {
+            get { return "127.0.0.1:" + Port; }
+        }
+
+        /// <summary>Whether some connection delivered exactly these bytes.</summary>
+        public bool Received(byte[] content)
+        {
+            return HostProcess.WaitFor(() => Jobs.Any(job => job.SequenceEqual(content)));
+        }
+
+        public void Release()
+        {
+            _reading.Set();
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            _reading.Set();
+        }
+
+        private void Serve(TcpClient client, string answer)
+        {
+            using (client)
+            using (var data = new MemoryStream())
+            {
+                _reading.Wait();
+                try
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.CopyTo(data);
+                    if (answer != null)
+                    {
+                        // A peer that answers once the job's end was sent (the sender closed its side).
+                        byte[] reply = Encoding.UTF8.GetBytes(answer);
+                        stream.Write(reply, 0, reply.Length);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+                Jobs.Enqueue(data.ToArray());
+            }
         }
     }
 }

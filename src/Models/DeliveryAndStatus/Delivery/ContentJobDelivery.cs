@@ -105,8 +105,8 @@ namespace IXVEVO.Models.DeliveryAndStatus.Delivery
             }
             catch (Exception e)
             {
-                _connected.TrySetResult(false);
                 Fail(e);
+                _connected.TrySetResult(false);
             }
         }
 
