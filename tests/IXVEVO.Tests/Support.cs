@@ -302,3 +302,51 @@ namespace IXVEVO.Tests
         }
     }
 }
+
+namespace IXVEVO.Tests
+{
+    using System.Net;
+    using System.Net.Sockets;
+
+    /// <summary>
+    /// A device on the loopback address that answers each connection with its status word.
+    /// </summary>
+    public sealed class Device : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        public volatile string Status;
+        public int Polls;
+
+        public Device(string status)
+        {
+            Status = status;
+            _listener.Start();
+            Address = "127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = _listener.AcceptTcpClient())
+                        {
+                            Interlocked.Increment(ref Polls);
+                            byte[] word = Encoding.ASCII.GetBytes(Status + "\n");
+                            client.GetStream().Write(word, 0, word.Length);
+                        }
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public string Address { get; }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+        }
+    }
+}
