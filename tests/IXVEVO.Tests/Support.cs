@@ -172,12 +172,17 @@ namespace IXVEVO.Tests
         public readonly ConcurrentQueue<Exception> Errors = new ConcurrentQueue<Exception>();
         public readonly ManualResetEventSlim Completed = new ManualResetEventSlim();
 
+        /// <summary>As the start does: the native libraries lie beside the program, and the factories are registered.</summary>
+        public static void UseProgramFolder()
+        {
+            AppSettings.HomeDirectory = System.IO.Path.GetDirectoryName(typeof(JobRecorder).Assembly.Location) + "/";
+            DesktopFactorySingleton.RegisterFactories();
+        }
+
         /// <summary>Builds the job of the INI (null when it cannot be built) and records its events.</summary>
         public static ContentJob Build(string jobIni, JobRecorder recorder)
         {
-            // As the start does: the native libraries lie beside the program.
-            AppSettings.HomeDirectory = System.IO.Path.GetDirectoryName(typeof(JobRecorder).Assembly.Location) + "/";
-            DesktopFactorySingleton.RegisterFactories();
+            UseProgramFolder();
             using (var cancel = new CancelTokenSource())
             {
                 var job = (ContentJob)new ContentJobFactory().CreateContentJobAsync(jobIni, cancel.Token, DeliveryPausedState.NotPaused).Result;
