@@ -70,12 +70,24 @@ namespace IXVEVO.Tests
     }
 
     /// <summary>
-    /// The start (IXVEVO.Host.exe) run under Mono on a jobs folder, with a home folder (and so a registry) of its own.
+    /// The start (IXVEVO.Host.exe) run under Mono on a jobs folder, with a registry of its own in the work folder.
     /// </summary>
     public sealed class HostProcess : IDisposable
     {
         private readonly Process _process;
-        private readonly string _registry;
+
+        /// <summary>
+        /// Writes a value into the registry of the start run in the work folder (Mono keeps HKCU
+        /// under HOME and HKCR in MONO_REGISTRY_PATH); a key is "HKCU/..." or "HKCR/...".
+        /// </summary>
+        public static void WriteRegistry(string workFolder, string key, string name, string type, string value)
+        {
+            string folder = workFolder + (key.StartsWith("HKCU/") ? "home/.mono/registry/CurrentUser/" : "machine/ClassesRoot/") + key.Substring(5).ToLowerInvariant() + "/";
+            Directory.CreateDirectory(folder);
+            string values = File.Exists(folder + "values.xml") ? File.ReadAllText(folder + "values.xml").Replace("</values>", "") : "<values>";
+            File.WriteAllText(folder + "values.xml", values + "<value name=\"" + name + "\" type=\"" + type + "\">" +
+                                                     System.Security.SecurityElement.Escape(value) + "</value></values>");
+        }
 
         /// <param name="registryValues">"key\name=value" DWORD values set under HKCU\Software\IXVEVO\IXVEVO Print Settings</param>
         public HostProcess(string jobsFolder, string workFolder, params string[] registryValues)
@@ -86,13 +98,9 @@ namespace IXVEVO.Tests
         /// <param name="inTerminal">runs the start in a terminal (through script), where Ctrl+C can be pressed</param>
         public HostProcess(bool inTerminal, string jobsFolder, string workFolder, params string[] registryValues)
         {
-            _registry = workFolder + "home/.mono/registry/";
-            foreach (var group in registryValues.Select(v => v.Split('\\', '=')).GroupBy(v => v[0]))
+            foreach (string[] value in registryValues.Select(v => v.Split('\\', '=')))
             {
-                string key = _registry + "CurrentUser/software/ixvevo/ixvevo print settings/" + group.Key.ToLowerInvariant() + "/";
-                Directory.CreateDirectory(key);
-                File.WriteAllText(key + "values.xml", "<values>" + string.Concat(group.Select(v =>
-                    "<value name=\"" + v[1] + "\" type=\"int\">" + v[2] + "</value>")) + "</values>");
+                WriteRegistry(workFolder, "HKCU/Software/IXVEVO/IXVEVO Print Settings/" + value[0], value[1], "int", value[2]);
             }
             string command = "mono IXVEVO.Host.exe '" + jobsFolder + "'";
             var start = inTerminal ? new ProcessStartInfo("script", "-qfec \"" + command + "\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
@@ -101,6 +109,7 @@ namespace IXVEVO.Tests
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["HOME"] = workFolder + "home";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = workFolder + "machine";
             _process = Process.Start(start);
             Assert.Contains("Watching", _process.StandardOutput.ReadLine());
         }

@@ -137,7 +137,7 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
-        public void WithoutAWirelessAdapter_AJobWaits_UntilTheInactiveJobTimeoutEndsIt()
+        public void WithoutAWirelessAdapter_AJobWaits_UntilTheInactiveJobTimeoutEndsAndCleansItUp()
         {
             using (var dir = new TempFolder())
             {
@@ -151,8 +151,8 @@ namespace IXVEVO.Tests
                     Assert.True(HostProcess.WaitFor(() => File.ReadAllText(log).Contains("bye"), 10));
                     host.Stop();
                 }
-                Assert.Contains("ContentJob - Change - id[", File.ReadAllText(log));
                 Assert.Contains(": Canceled; bytes=0", File.ReadAllText(log));
+                Assert.True(File.Exists(dir.Path + "content/p.hpjpkg"));
             }
         }
     }
