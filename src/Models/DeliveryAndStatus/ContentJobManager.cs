@@ -139,14 +139,16 @@ namespace IXVEVO.Models.DeliveryAndStatus
 
     /// <summary>
     /// Creates packages, starts the jobs added to the queue (the jobs of one package one after
-    /// another, in the order they were added), cancels jobs that show no progress for
-    /// InactiveJobsTimeoutInSeconds, and removes ended jobs and packages.
+    /// another, in the order they were added, once no job was added to the package for a second, so
+    /// that a package's first job cannot end before the package's other jobs were added), cancels jobs
+    /// that show no progress for InactiveJobsTimeoutInSeconds, and removes ended jobs and packages.
     /// </summary>
     public class ContentJobManager : IContentJobManager<IEvent>, IHPObserver<IEvent>
     {
         private const int DEFAULT_INACTIVE_JOBS_TIMEOUT_IN_SECONDS = 300;
+        private const int PACKAGE_SETTLE_MILLISECONDS = 1000;
         private readonly ConcurrentDictionary<IContentJob<IEvent>, DateTime> _lastActivity = new ConcurrentDictionary<IContentJob<IEvent>, DateTime>();
-        private readonly List<IContentJob<IEvent>> _waitingJobs = new List<IContentJob<IEvent>>();
+        private readonly List<(IContentJob<IEvent> Job, DateTime Added)> _waitingJobs = new List<(IContentJob<IEvent>, DateTime)>();
         private readonly Timer _inactivityTimer;
 
         /// <summary>
@@ -285,27 +287,29 @@ namespace IXVEVO.Models.DeliveryAndStatus
         {
             lock (_waitingJobs)
             {
-                _waitingJobs.Add(job);
+                _waitingJobs.Add((job, DateTime.UtcNow));
             }
-            StartWaitingJobs();
+            Task.Delay(PACKAGE_SETTLE_MILLISECONDS).ContinueWith(delay => StartWaitingJobs());
         }
 
         /// <summary>
-        /// Starts each waiting job whose package has no running job.
+        /// Starts each waiting job whose package has no running job and got no job in the last second.
         /// </summary>
         private void StartWaitingJobs()
         {
             var starting = new List<IContentJob<IEvent>>();
             lock (_waitingJobs)
             {
-                foreach (var job in _waitingJobs.ToArray())
+                DateTime settled = DateTime.UtcNow.AddMilliseconds(-PACKAGE_SETTLE_MILLISECONDS);
+                foreach (var waiting in _waitingJobs.ToArray())
                 {
-                    var package = JobQueue.GetJobPackage(job);
-                    if (!_lastActivity.Keys.Any(running => JobQueue.GetJobPackage(running) == package))
+                    var package = JobQueue.GetJobPackage(waiting.Job);
+                    if (!_lastActivity.Keys.Any(running => JobQueue.GetJobPackage(running) == package) &&
+                        _waitingJobs.All(other => other.Added <= settled || JobQueue.GetJobPackage(other.Job) != package))
                     {
-                        _waitingJobs.Remove(job);
-                        _lastActivity[job] = DateTime.UtcNow;
-                        starting.Add(job);
+                        _waitingJobs.Remove(waiting);
+                        _lastActivity[waiting.Job] = DateTime.UtcNow;
+                        starting.Add(waiting.Job);
                     }
                 }
             }
