@@ -73,6 +73,29 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
+        public void PackagesFirstJob_WaitsForAJobAddedSoonAfter_SoThePackageEndsWithItsLastJob()
+        {
+            using (var dir = new TempFolder())
+            using (var manager = new DesktopContentJobManager(new DesktopContentJobQueue()))
+            using (var cancel = new IXVEVO.Models.Cancellation.CancelTokenSource())
+            {
+                JobRecorder.UseProgramFolder();
+                string a = dir.WriteJob("content", "A", new byte[10], "MimeType_t=text/plain", "DeliveryType_t=File", "DestFileName_t=" + dir.Path + "outA");
+                string b = dir.WriteJob("content", "B", new byte[20], "MimeType_t=text/plain", "DeliveryType_t=File", "DestFileName_t=" + dir.Path + "outB");
+                dir.WritePackage(dir.Path + "p.hpjpkg", true, a, b);
+                var config = new JobPackageConfiguration(dir.Path + "p.hpjpkg", "p", Guid.NewGuid().ToString());
+                config.AddJobConfig(a);
+                var package = manager.CreateJobPackageAsync(config, cancel.Token).Result;
+                Thread.Sleep(300);
+                var second = new ContentJobFactory().CreateContentJobAsync(b, cancel.Token, DeliveryPausedState.NotPaused).Result;
+                package.AddJob(second);
+                manager.JobQueue.AddPackageJob(package, second);
+                Assert.True(HostProcess.WaitFor(() => !Directory.Exists(dir.Path + "content")));
+                Assert.Equal(20, new FileInfo(dir.Path + "outB").Length);
+            }
+        }
+
+        [Fact]
         public void HasPendingJobs_TellsWhetherPackageFilesWait()
         {
             using (var dir = new TempFolder())
