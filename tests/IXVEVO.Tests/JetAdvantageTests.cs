@@ -27,43 +27,6 @@ namespace IXVEVO.Tests
     {
         private static readonly byte[] Content = Enumerable.Range(0, 30000).Select(i => (byte)(i % 249)).ToArray();
 
-        private class Adapters : NetworkConnectivityService
-        {
-            private readonly NetworkConnectionState[] _states;
-
-            public Adapters(params NetworkConnectionState[] states)
-            {
-                _states = states;
-            }
-
-            public override List<INetworkAdapter> GetAdapters()
-            {
-                return _states.Select((state, i) => (INetworkAdapter)new NetworkAdapter(state, NetworkType.Ethernet, "eth" + i, "eth" + i)).ToList();
-            }
-
-            public override Task<bool> WaitForNetworkAddressChangeAsync(INetworkAdapter adapter, ICancelToken cancelToken)
-            {
-                throw new NotSupportedException();
-            }
-
-            public override INetworkAdapter GetAdapterFromIpAddress(IPAddress address)
-            {
-                throw new NotSupportedException();
-            }
-
-            public override INetworkAdapter GetAdapterFromHostName(string hostName)
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        private static DeliveryAttributes Attributes(string destination)
-        {
-            var properties = new PropertyBag();
-            properties.Add("DestinationAddress", destination);
-            return new DeliveryAttributes(properties);
-        }
-
         private static string JetAdvantageJob(TempFolder dir, string destination)
         {
             return dir.WriteJob("content", "J", Content, "MimeType_t=application/pdf", "DeliveryType_t=JetAdvantage", "DestinationAddress=" + destination);
@@ -110,13 +73,13 @@ namespace IXVEVO.Tests
         public void EndPoint_PicksAConnectedAdapter_BeforeAnIdleOne_BeforeADisabledOne()
         {
             Func<NetworkConnectionState[], INetworkAdapter> pick = states =>
-                new JetAdvantageEndPoint(Attributes("127.0.0.1:1"), new Adapters(states), "test").NetworkAdapter;
+                new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", "127.0.0.1:1"), new Adapters(NetworkType.Ethernet, states), "test").NetworkAdapter;
             Assert.Equal("eth1", pick(new[] { NetworkConnectionState.Idle, NetworkConnectionState.Connected }).Name);
             Assert.Equal("eth1", pick(new[] { NetworkConnectionState.Disabled, NetworkConnectionState.Idle, NetworkConnectionState.Idle }).Name);
             Assert.Equal("eth0", pick(new[] { NetworkConnectionState.Disabled, NetworkConnectionState.Down }).Name);
             Assert.Null(pick(new[] { NetworkConnectionState.Down }));
             Assert.Equal(NetworkConnectionState.Connected,
-                new JetAdvantageEndPoint(Attributes("127.0.0.1:1"), new DesktopConnectivityService(), "test").NetworkAdapter.State);
+                new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", "127.0.0.1:1"), new DesktopConnectivityService(), "test").NetworkAdapter.State);
         }
 
         [Fact]
@@ -152,7 +115,7 @@ namespace IXVEVO.Tests
                 {
                     Assert.Equal(ContentJobState.Error, JobRecorder.Run(JetAdvantageJob(dir, address)));
 
-                    var endPoint = new JetAdvantageEndPoint(Attributes(address), new Adapters(), "test");
+                    var endPoint = new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", address), new Adapters(NetworkType.Ethernet), "test");
                     Assert.False(endPoint.ConnectAsync(cancel.Token).Result);
                     endPoint.WriteAsync(Content, 10, cancel.Token).Wait();
                     Assert.Equal(EndPointState.Error, endPoint.Status.State);
@@ -168,7 +131,7 @@ namespace IXVEVO.Tests
             {
                 In(Path.GetDirectoryName(typeof(JetAdvantageTests).Assembly.Location), () =>
                 {
-                    var endPoint = new JetAdvantageEndPoint(Attributes(printer.Address), new Adapters(NetworkConnectionState.Connected), "test");
+                    var endPoint = new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", printer.Address), new Adapters(NetworkType.Ethernet, NetworkConnectionState.Connected), "test");
                     var recorder = new JobRecorder();
                     endPoint.Subscribe(recorder);
                     Assert.True(endPoint.ConnectAsync(cancel.Token).Result);

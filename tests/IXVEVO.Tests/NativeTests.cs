@@ -32,16 +32,6 @@ namespace IXVEVO.Tests
                 new[] { "MimeType_t=application/octet-stream", "DeliveryType_t=" + type, "Address_t=" + address }.Concat(more).ToArray());
         }
 
-        private static DeliveryAttributes Attributes(params string[] keyValues)
-        {
-            var properties = new PropertyBag();
-            for (int i = 0; i < keyValues.Length; i += 2)
-            {
-                properties.Add(keyValues[i], keyValues[i + 1]);
-            }
-            return new DeliveryAttributes(properties);
-        }
-
         [Fact]
         public void NativeIppPplAndEpeJobs_DeliverTheirBytes_AndTheIppJobIsMonitored()
         {
@@ -160,8 +150,8 @@ namespace IXVEVO.Tests
             using (var printer = new Printer())
             using (var cancel = new CancelTokenSource())
             {
-                var ipp = new IppsAuthDeliveryEndPoint(Attributes("Address_t", printer.Address, "IPPPrintPath", device.Address), null, "Address_t");
-                var other = new TcpIpEndPoint(Attributes("Address_t", "127.0.0.1"), null);
+                var ipp = new IppsAuthDeliveryEndPoint(Delivery.Attributes("Address_t", printer.Address, "IPPPrintPath", device.Address), null, "Address_t");
+                var other = new TcpIpEndPoint(Delivery.Attributes("Address_t", "127.0.0.1"), null);
                 Assert.True(ipp.ConnectAsync(cancel.Token).Result);
                 using (var monitor = new IppEndPointMonitor(ipp))
                 {
@@ -193,7 +183,7 @@ namespace IXVEVO.Tests
         {
             using (var device = new Device("Ready"))
             {
-                var ipp = new IppsAuthDeliveryEndPoint(Attributes("Address_t", "127.0.0.1", "IPPPrintPath", device.Address), null, "Address_t");
+                var ipp = new IppsAuthDeliveryEndPoint(Delivery.Attributes("Address_t", "127.0.0.1", "IPPPrintPath", device.Address), null, "Address_t");
                 using (var monitor = new IppEndPointMonitor(ipp))
                 {
                     monitor.EndPointConnected(ipp);
@@ -218,7 +208,7 @@ namespace IXVEVO.Tests
         [Fact]
         public void IppMonitorWithoutAnAddressToWatch_DoesNotStart()
         {
-            var ipp = new IppsAuthDeliveryEndPoint(Attributes("Address_t", "127.0.0.1"), null, "Address_t");
+            var ipp = new IppsAuthDeliveryEndPoint(Delivery.Attributes("Address_t", "127.0.0.1"), null, "Address_t");
             using (var monitor = new IppEndPointMonitor(ipp))
             {
                 Assert.False(monitor.StartAsync().Result);

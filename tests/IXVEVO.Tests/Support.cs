@@ -364,3 +364,65 @@ namespace IXVEVO.Tests
         }
     }
 }
+
+namespace IXVEVO.Tests
+{
+    using System.Net;
+    using System.Threading.Tasks;
+    using IXVEVO.Models.Cancellation.Interfaces;
+    using IXVEVO.Models.DeliveryAndStatus.Delivery;
+    using IXVEVO.Models.Network;
+    using IXVEVO.Models.Network.Interfaces;
+    using IXVEVO.Models.Properties;
+
+    /// <summary>
+    /// Delivery attributes ("key", "value", ...) for endpoints and services built in tests.
+    /// </summary>
+    public static class Delivery
+    {
+        public static DeliveryAttributes Attributes(params string[] keyValues)
+        {
+            var properties = new PropertyBag();
+            for (int i = 0; i < keyValues.Length; i += 2)
+            {
+                properties.Add(keyValues[i], keyValues[i + 1]);
+            }
+            return new DeliveryAttributes(properties);
+        }
+    }
+
+    /// <summary>
+    /// A connectivity service that reports adapters of one type in the given states (eth0, eth1, ...).
+    /// </summary>
+    public class Adapters : NetworkConnectivityService
+    {
+        private readonly NetworkType _type;
+        private readonly NetworkConnectionState[] _states;
+
+        public Adapters(NetworkType type, params NetworkConnectionState[] states)
+        {
+            _type = type;
+            _states = states;
+        }
+
+        public override List<INetworkAdapter> GetAdapters()
+        {
+            return _states.Select((state, i) => (INetworkAdapter)new NetworkAdapter(state, _type, "eth" + i, "eth" + i)).ToList();
+        }
+
+        public override Task<bool> WaitForNetworkAddressChangeAsync(INetworkAdapter adapter, ICancelToken cancelToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override INetworkAdapter GetAdapterFromIpAddress(IPAddress address)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override INetworkAdapter GetAdapterFromHostName(string hostName)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

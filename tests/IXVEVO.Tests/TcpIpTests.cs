@@ -32,16 +32,6 @@ namespace IXVEVO.Tests
                                 "Address_t=127.0.0.1", "port=" + port);
         }
 
-        private static DeliveryAttributes Attributes(params string[] keyValues)
-        {
-            var properties = new PropertyBag();
-            for (int i = 0; i < keyValues.Length; i += 2)
-            {
-                properties.Add(keyValues[i], keyValues[i + 1]);
-            }
-            return new DeliveryAttributes(properties);
-        }
-
         [Fact]
         public void TcpIpJob_DeliversExactlyItsBytes_AndLogsTheEndpointStates()
         {
@@ -119,7 +109,7 @@ namespace IXVEVO.Tests
         public void Monitor_ReportsThePrinterReachable_ThenUnreachableAfterItStops()
         {
             var printer = new Printer();
-            var endPoint = new TcpIpEndPoint(Attributes("Address_t", "127.0.0.1", "port", printer.Port.ToString()), null);
+            var endPoint = new TcpIpEndPoint(Delivery.Attributes("Address_t", "127.0.0.1", "port", printer.Port.ToString()), null);
             using (var monitor = new TcpIpEndPointMonitor(endPoint))
             {
                 var recorder = new JobRecorder();
@@ -138,7 +128,7 @@ namespace IXVEVO.Tests
         [Fact]
         public void EndPointWithoutAPort_UsesPort9100()
         {
-            Assert.Equal(9100, new TcpIpEndPoint(Attributes("Address_t", "127.0.0.1"), null).Port);
+            Assert.Equal(9100, new TcpIpEndPoint(Delivery.Attributes("Address_t", "127.0.0.1"), null).Port);
         }
 
         [Fact]

@@ -24,48 +24,6 @@ namespace IXVEVO.Tests
     /// </summary>
     public class WirelessDirectTests
     {
-        /// <summary>A connectivity service that reports one adapter.</summary>
-        private class OneAdapter : NetworkConnectivityService
-        {
-            private readonly NetworkConnectionState _state;
-
-            public OneAdapter(NetworkConnectionState state)
-            {
-                _state = state;
-            }
-
-            public override List<INetworkAdapter> GetAdapters()
-            {
-                return new List<INetworkAdapter> { new NetworkAdapter(_state, NetworkType.Wireless, "wlan0", "wlan0") };
-            }
-
-            public override Task<bool> WaitForNetworkAddressChangeAsync(INetworkAdapter adapter, ICancelToken cancelToken)
-            {
-                throw new NotSupportedException();
-            }
-
-            public override INetworkAdapter GetAdapterFromIpAddress(IPAddress address)
-            {
-                throw new NotSupportedException();
-            }
-
-            public override INetworkAdapter GetAdapterFromHostName(string hostName)
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        private static DeliveryAttributes Attributes(params string[] keyValues)
-        {
-            var properties = new PropertyBag();
-            properties.Add("DeliveryType_t", "WirelessDirect");
-            for (int i = 0; i < keyValues.Length; i += 2)
-            {
-                properties.Add(keyValues[i], keyValues[i + 1]);
-            }
-            return new DeliveryAttributes(properties);
-        }
-
         private static bool WlanLibraryLoaded()
         {
             return File.ReadAllText("/proc/self/maps").Contains("hpwlanmanager.dll");
@@ -75,20 +33,20 @@ namespace IXVEVO.Tests
         public void CanDeliverJob_NeedsAnSsid_AConnectedWirelessAdapter_AndAFreeEndPoint()
         {
             JobRecorder.UseProgramFolder();
-            using (var connected = new WirelessDirectDeliveryService(new OneAdapter(NetworkConnectionState.Connected)))
-            using (var idle = new WirelessDirectDeliveryService(new OneAdapter(NetworkConnectionState.Idle)))
+            using (var connected = new WirelessDirectDeliveryService(new Adapters(NetworkType.Wireless, NetworkConnectionState.Connected)))
+            using (var idle = new WirelessDirectDeliveryService(new Adapters(NetworkType.Wireless, NetworkConnectionState.Idle)))
             using (var here = new WirelessDirectDeliveryService(new DesktopConnectivityService()))
             using (var cancel = new CancelTokenSource())
             {
-                Assert.True(connected.CanDeliverJob(Attributes("DWSSID", "DIRECT-printer")));
-                Assert.False(connected.CanDeliverJob(Attributes()));
-                Assert.False(idle.CanDeliverJob(Attributes("DWSSID", "DIRECT-printer")));
-                Assert.False(here.CanDeliverJob(Attributes("DWSSID", "DIRECT-printer")));
+                Assert.True(connected.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-printer")));
+                Assert.False(connected.CanDeliverJob(Delivery.Attributes()));
+                Assert.False(idle.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-printer")));
+                Assert.False(here.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-printer")));
 
-                var endPoint = connected.TryCreateEndPointAsync(new ContentJobDelivery(Attributes("DWSSID", "DIRECT-printer"), connected), cancel.Token).Result;
-                Assert.False(connected.CanDeliverJob(Attributes("DWSSID", "DIRECT-other")));
+                var endPoint = connected.TryCreateEndPointAsync(new ContentJobDelivery(Delivery.Attributes("DWSSID", "DIRECT-printer"), connected), cancel.Token).Result;
+                Assert.False(connected.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-other")));
                 connected.ReleaseEndPoint(endPoint);
-                Assert.True(connected.CanDeliverJob(Attributes("DWSSID", "DIRECT-other")));
+                Assert.True(connected.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-other")));
             }
         }
 
@@ -97,10 +55,10 @@ namespace IXVEVO.Tests
         {
             JobRecorder.UseProgramFolder();
             string tooLong = new string('S', 40);
-            using (var service = new WirelessDirectDeliveryService(new OneAdapter(NetworkConnectionState.Connected)))
+            using (var service = new WirelessDirectDeliveryService(new Adapters(NetworkType.Wireless, NetworkConnectionState.Connected)))
             {
-                Assert.False(service.CanDeliverJob(Attributes("DWSSID", tooLong)));
-                Assert.True(service.CanDeliverJob(Attributes("DWSSID", "DIRECT-kept")));
+                Assert.False(service.CanDeliverJob(Delivery.Attributes("DWSSID", tooLong)));
+                Assert.True(service.CanDeliverJob(Delivery.Attributes("DWSSID", "DIRECT-kept")));
                 using (var manager = new NativeWlanManager())
                 {
                     Assert.False(manager.RemoveWlan(tooLong));
@@ -117,13 +75,13 @@ namespace IXVEVO.Tests
             using (var dir = new TempFolder())
             using (var printer = new Printer(held: true))
             using (var device = new Device("Ready"))
-            using (var service = new WirelessDirectDeliveryService(new OneAdapter(NetworkConnectionState.Connected)))
+            using (var service = new WirelessDirectDeliveryService(new Adapters(NetworkType.Wireless, NetworkConnectionState.Connected)))
             {
                 JobRecorder.UseProgramFolder();
                 byte[] content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
                 File.WriteAllBytes(dir.Path + "job.bin", content);
                 var config = new JobConfiguration { Uuid = Guid.NewGuid(), ContentFolder = dir.Path, SourceFile = "job.bin", MimeType = "application/octet-stream" };
-                var delivery = new ContentJobDelivery(Attributes("DWSSID", printer.Address, "IPPPrintPath", device.Address), service);
+                var delivery = new ContentJobDelivery(Delivery.Attributes("DeliveryType_t", "WirelessDirect", "DWSSID", printer.Address, "IPPPrintPath", device.Address), service);
                 var job = new ContentJob(config, new List<IContentJobFilter<IEvent>> { new PassthroughContentJobFilter(config, config.MimeType) }, delivery);
                 var recorder = new JobRecorder();
                 job.Subscribe(recorder);
