@@ -84,12 +84,11 @@ namespace IXVEVO.Models.DeliveryAndStatus
     }
 
     /// <summary>
-    /// The packages and the jobs that have not ended; adding a job raises JobAdded.
+    /// The packages and their jobs; adding a job raises JobAdded.
     /// </summary>
     public class ContentJobQueue : IContentJobQueue<IEvent>
     {
         private readonly ConcurrentDictionary<Guid, IContentJobPackage<IEvent>> _packages = new ConcurrentDictionary<Guid, IContentJobPackage<IEvent>>();
-        private readonly ConcurrentDictionary<IContentJob<IEvent>, bool> _jobs = new ConcurrentDictionary<IContentJob<IEvent>, bool>();
 
         /// <inheritdoc/>
         public event Action<IContentJob<IEvent>> JobAdded;
@@ -101,18 +100,11 @@ namespace IXVEVO.Models.DeliveryAndStatus
         }
 
         /// <inheritdoc/>
-        public ICollection<IContentJob<IEvent>> Jobs
-        {
-            get { return _jobs.Keys; }
-        }
-
-        /// <inheritdoc/>
         public void AddPackageJob(IContentJobPackage<IEvent> package, IContentJob<IEvent> job)
         {
             Validator.ThrowIfNull(package, "package");
             Validator.ThrowIfNull(job, "job");
             _packages[package.Uuid] = package;
-            _jobs[job] = true;
             JobAdded?.Invoke(job);
         }
 
@@ -120,13 +112,6 @@ namespace IXVEVO.Models.DeliveryAndStatus
         public IContentJobPackage<IEvent> GetJobPackage(IContentJob<IEvent> job)
         {
             return _packages.Values.FirstOrDefault(package => package.ContentJobs.Values.Contains(job));
-        }
-
-        /// <inheritdoc/>
-        public void RemoveJob(IContentJob<IEvent> job)
-        {
-            bool removed;
-            _jobs.TryRemove(job, out removed);
         }
 
         /// <inheritdoc/>
@@ -198,8 +183,8 @@ namespace IXVEVO.Models.DeliveryAndStatus
         }
 
         /// <summary>
-        /// Removes the ended job from the queue, updates its package, calls JobRemoved, and removes
-        /// the package once all its jobs ended.
+        /// Updates the ended job's package, calls JobRemoved, removes the package from the queue once
+        /// all its jobs ended, and starts the package's next job.
         /// </summary>
         public virtual void OnCompleted(IHPObservable<IEvent> observable)
         {
@@ -208,7 +193,6 @@ namespace IXVEVO.Models.DeliveryAndStatus
             if (job != null && _lastActivity.TryRemove(job, out lastActivity))
             {
                 job.Unsubscribe(this);
-                JobQueue.RemoveJob(job);
                 var package = JobQueue.GetJobPackage(job) as ContentJobPackage;
                 bool packageEnded = package != null && package.UpdateState();
                 JobRemoved(job);

@@ -71,17 +71,11 @@ namespace IXVEVO.Models.DeliveryAndStatus.Interfaces
         /// <summary>The packages by their identifiers.</summary>
         IDictionary<Guid, IContentJobPackage<T>> Packages { get; }
 
-        /// <summary>The jobs that have not ended.</summary>
-        ICollection<IContentJob<T>> Jobs { get; }
-
         /// <summary>Registers the package and adds its job to the queue.</summary>
         void AddPackageJob(IContentJobPackage<T> package, IContentJob<T> job);
 
         /// <summary>Gets the package that holds the job, or null.</summary>
         IContentJobPackage<T> GetJobPackage(IContentJob<T> job);
-
-        /// <summary>Removes an ended job from the queue.</summary>
-        void RemoveJob(IContentJob<T> job);
 
         /// <summary>Removes a package whose jobs all ended.</summary>
         void RemovePackage(IContentJobPackage<T> package);
