@@ -26,6 +26,7 @@ namespace IXVEVO.Host
                 Console.Error.WriteLine("usage: IXVEVO.Host.exe JOBS_FOLDER");
                 return 2;
             }
+            int exitCode = 0;
             AppSettings.JobsDirectory = Path.GetFullPath(args[0]);
             Directory.SetCurrentDirectory(AppSettings.HomeDirectory);
             DesktopFactorySingleton.RegisterFactories();
@@ -51,11 +52,21 @@ namespace IXVEVO.Host
                 Console.WriteLine("Watching {0}. Press Enter or Ctrl+C to stop.", AppSettings.JobsDirectory);
                 stop.Wait();
                 monitor.Stop();
-                run.Wait();
+                try
+                {
+                    run.Wait();
+                }
+                catch (AggregateException e)
+                {
+                    // A package that the monitor could not read (for example a job INI without a
+                    // PageCount_i) is reported when the monitor stops.
+                    Console.Error.WriteLine("A package could not be processed: {0}", e.GetBaseException().Message);
+                    exitCode = 1;
+                }
             }
             DesktopFactorySingleton.Shutdown();
             Console.WriteLine("Stopped.");
-            return 0;
+            return exitCode;
         }
     }
 }

@@ -299,9 +299,12 @@ namespace IXVEVO.Models.DeliveryAndStatus
             }
             foreach (var job in starting)
             {
-                StartPackageJobAsync(job).ContinueWith(
-                    start => (job as ContentJob)?.Fail(start.Exception.GetBaseException()),
-                    TaskContinuationOptions.OnlyOnFaulted);
+                // A job that cannot be started fails, and ends as any job does.
+                StartPackageJobAsync(job).ContinueWith(start =>
+                {
+                    (job as ContentJob)?.Fail(start.Exception.GetBaseException());
+                    OnCompleted(job);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
