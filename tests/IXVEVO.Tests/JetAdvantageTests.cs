@@ -107,10 +107,7 @@ namespace IXVEVO.Tests
             using (var dir = new TempFolder())
             using (var cancel = new CancelTokenSource())
             {
-                var closed = new TcpListener(IPAddress.Loopback, 0);
-                closed.Start();
-                string address = "127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port;
-                closed.Stop();
+                string address = "127.0.0.1:" + Printer.RefusingPort();
                 In(Path.GetDirectoryName(typeof(JetAdvantageTests).Assembly.Location), () =>
                 {
                     Assert.Equal(ContentJobState.Error, JobRecorder.Run(JetAdvantageJob(dir, address)));

@@ -274,6 +274,16 @@ namespace IXVEVO.Tests
             get { return "127.0.0.1:" + Port; }
         }
 
+        /// <summary>A loopback port that refuses connections (nothing listens on it).</summary>
+        public static int RefusingPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         /// <summary>Whether some connection delivered exactly these bytes.</summary>
         public bool Received(byte[] content)
         {

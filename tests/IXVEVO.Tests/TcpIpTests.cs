@@ -62,10 +62,7 @@ namespace IXVEVO.Tests
         {
             using (var dir = new TempFolder())
             {
-                var closed = new TcpListener(IPAddress.Loopback, 0);
-                closed.Start();
-                int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-                closed.Stop();
+                int port = Printer.RefusingPort();
                 var recorder = new JobRecorder();
                 Assert.Equal(ContentJobState.Error, JobRecorder.Run(TcpIpJob(dir, "J", Content, port), recorder));
                 Assert.Contains("Could not connect to 127.0.0.1", recorder.Errors.Single().Message);
