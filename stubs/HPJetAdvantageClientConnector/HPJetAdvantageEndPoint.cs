@@ -8,19 +8,16 @@ using System.Threading.Tasks;
 using IXVEVO.Models.Cancellation.Interfaces;
 using IXVEVO.Models.Core;
 using IXVEVO.Models.DeliveryAndStatus.Delivery.Interfaces;
-using IXVEVO.Models.DeliveryAndStatus.Events;
 using IXVEVO.Models.EndPoints;
 using IXVEVO.Models.EndPoints.Interfaces;
-using IXVEVO.Models.Events.Interfaces;
 using IXVEVO.Models.Network.Interfaces;
-using IXVEVO.Models.Observe;
 
 namespace HPJetAdvantageClientConnector
 {
     /// <summary>
     /// The SDK's endpoint.
     /// </summary>
-    public class HPJetAdvantageEndPoint : Observable, IEndPoint<IEvent>, IAssemblyEndPoint
+    public class HPJetAdvantageEndPoint : EndPoint, IAssemblyEndPoint
     {
         private string _host;
         private int _port;
@@ -31,6 +28,7 @@ namespace HPJetAdvantageClientConnector
         /// Initializes a new instance of the HPJetAdvantageEndPoint class for the named application.
         /// </summary>
         public HPJetAdvantageEndPoint(string appName)
+            : base(null, null)
         {
             Validator.ThrowIfNullOrEmpty(appName, "appName");
             AppName = appName;
@@ -38,15 +36,6 @@ namespace HPJetAdvantageClientConnector
 
         /// <summary>The application that sends through this endpoint.</summary>
         public string AppName { get; }
-
-        /// <summary>The adapter to send through.</summary>
-        public INetworkAdapter NetworkAdapter { get; private set; }
-
-        /// <inheritdoc/>
-        public string Address { get; private set; }
-
-        /// <inheritdoc/>
-        public EndPointStatus Status { get; } = new EndPointStatus();
 
         /// <inheritdoc/>
         public void SetNetworkAdapter(INetworkAdapter adapter)
@@ -66,7 +55,7 @@ namespace HPJetAdvantageClientConnector
         }
 
         /// <inheritdoc/>
-        public async Task<bool> ConnectAsync(ICancelToken cancelToken)
+        public override async Task<bool> ConnectAsync(ICancelToken cancelToken)
         {
             _client = new TcpClient();
             try
@@ -78,55 +67,36 @@ namespace HPJetAdvantageClientConnector
                 return false;
             }
             _stream = _client.GetStream();
-            Notify(EndPointState.Success, 0);
+            NotifyEndPointStatus(EndPointState.Success);
             return true;
         }
 
         /// <inheritdoc/>
-        public void Disconnect()
+        public override void Disconnect()
         {
             Close();
-            Notify(EndPointState.Disconnected, 0);
+            NotifyEndPointStatus(EndPointState.Disconnected);
         }
 
         /// <inheritdoc/>
-        public async Task WriteAsync(byte[] buffer, int count, ICancelToken cancelToken)
+        public override async Task WriteAsync(byte[] buffer, int count, ICancelToken cancelToken)
         {
             await _stream.WriteAsync(buffer, 0, count);
-            Notify(EndPointState.Sending, count);
+            NotifyEndPointStatus(EndPointState.Sending, count);
         }
 
         /// <inheritdoc/>
-        public void WriteDone()
+        public override void WriteDone()
         {
             Close();
-            Notify(EndPointState.Complete, 0);
+            NotifyEndPointStatus(EndPointState.Complete);
             NotifyOnComplete();
-        }
-
-        /// <inheritdoc/>
-        public string GetEndPointStatusXml()
-        {
-            return null;
-        }
-
-        /// <inheritdoc/>
-        public bool SetEndPointStatusResponseXml(string xml)
-        {
-            return false;
         }
 
         /// <inheritdoc/>
         protected override void DisposeManagedResources()
         {
             Close();
-        }
-
-        private void Notify(EndPointState state, int count)
-        {
-            Status.State = state;
-            Status.Bytes += (ulong)count;
-            NotifyOnNext(new DeliveryJobEvent(this, this));
         }
 
         private void Close()
