@@ -110,6 +110,11 @@ namespace IXVEVO.Tests
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["HOME"] = workFolder + "home";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = workFolder + "machine";
+            if (inTerminal)
+            {
+                // Mono catches Ctrl+C only in a terminal whose type it drives; CI's TERM may be "dumb".
+                start.EnvironmentVariables["TERM"] = "xterm";
+            }
             _process = Process.Start(start);
             Assert.Contains("Watching", _process.StandardOutput.ReadLine());
         }
