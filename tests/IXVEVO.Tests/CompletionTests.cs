@@ -22,7 +22,7 @@ namespace IXVEVO.Tests
             {
                 string jobs = dir.Path + "jobs/", browser = dir.Path + "browser/";
                 Directory.CreateDirectory(browser);
-                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CompletionTests).Assembly.Location), "hpeprint.exe"), browser + "hpeprint.exe");
+                File.Copy(HostProcess.ProgramFolder + "hpeprint.exe", browser + "hpeprint.exe");
                 HostProcess.WriteRegistry(dir.Path, "HKCR/HTTP/shell/open/command", "", "string", "\"" + browser + "hpeprint.exe\" \"%1\"");
                 string[] agents =
                 {

@@ -32,21 +32,6 @@ namespace IXVEVO.Tests
             return dir.WriteJob("content", "J", Content, "MimeType_t=application/pdf", "DeliveryType_t=JetAdvantage", "DestinationAddress=" + destination);
         }
 
-        /// <summary>Runs the action in the folder given (the SDK assembly is looked up in the current folder).</summary>
-        private static void In(string folder, Action action)
-        {
-            string current = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(folder);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(current);
-            }
-        }
-
         [Fact]
         public void JetAdvantageJob_DeliversItsBytes_AndLogsTheSdkEndPointsStates()
         {
@@ -90,7 +75,7 @@ namespace IXVEVO.Tests
             {
                 ContentJob job = null;
                 var recorder = new JobRecorder();
-                In(dir.Path, () =>
+                HostProcess.InFolder(dir.Path, () =>
                 {
                     job = JobRecorder.Build(JetAdvantageJob(dir, printer.Address), recorder);
                     Task.Run(() => job.StartAsync());
@@ -108,7 +93,7 @@ namespace IXVEVO.Tests
             using (var cancel = new CancelTokenSource())
             {
                 string address = "127.0.0.1:" + Printer.RefusingPort();
-                In(Path.GetDirectoryName(typeof(JetAdvantageTests).Assembly.Location), () =>
+                HostProcess.InFolder(HostProcess.ProgramFolder, () =>
                 {
                     Assert.Equal(ContentJobState.Error, JobRecorder.Run(JetAdvantageJob(dir, address)));
 
@@ -126,7 +111,7 @@ namespace IXVEVO.Tests
             using (var printer = new Printer())
             using (var cancel = new CancelTokenSource())
             {
-                In(Path.GetDirectoryName(typeof(JetAdvantageTests).Assembly.Location), () =>
+                HostProcess.InFolder(HostProcess.ProgramFolder, () =>
                 {
                     var endPoint = new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", printer.Address), new Adapters(NetworkType.Ethernet, NetworkConnectionState.Connected), "test");
                     var recorder = new JobRecorder();

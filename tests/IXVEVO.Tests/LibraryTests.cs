@@ -36,31 +36,28 @@ namespace IXVEVO.Tests
             string IPrinterDriver.Name => DriverName;
         }
 
-        private static string ProgramFolder => Path.GetDirectoryName(typeof(LibraryTests).Assembly.Location);
-
         [Fact]
         public void Show_StartsTheSettingsApplication_WithTheQueueNameQuoted_OrFailsWithoutIt()
         {
-            string log = Path.Combine(ProgramFolder, "hpeprint.log"), current = Directory.GetCurrentDirectory();
+            string log = HostProcess.ProgramFolder + "hpeprint.log";
             File.Delete(log);
             try
             {
-                Directory.SetCurrentDirectory(ProgramFolder);
-                var settings = new NativeQueueSettings(new Queue("Front \"A\" \\", true, "PCL"));
-                Assert.True(settings.Show());
-                Assert.True(settings.SettingsProcessId > 0);
-                Assert.True(HostProcess.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Length > 0));
-                Assert.Equal("-PrintSettings=Front \"A\" \\", File.ReadAllText(log).Trim('\n'));
-
+                HostProcess.InFolder(HostProcess.ProgramFolder, () =>
+                {
+                    var settings = new NativeQueueSettings(new Queue("Front \"A\" \\", true, "PCL"));
+                    Assert.True(settings.Show());
+                    Assert.True(settings.SettingsProcessId > 0);
+                    Assert.True(HostProcess.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Length > 0));
+                    Assert.Equal("-PrintSettings=Front \"A\" \\", File.ReadAllText(log).Trim('\n'));
+                });
                 using (var empty = new TempFolder())
                 {
-                    Directory.SetCurrentDirectory(empty.Path);
-                    Assert.False(new NativeQueueSettings(new Queue("Back", true, "PCL")).Show());
+                    HostProcess.InFolder(empty.Path, () => Assert.False(new NativeQueueSettings(new Queue("Back", true, "PCL")).Show()));
                 }
             }
             finally
             {
-                Directory.SetCurrentDirectory(current);
                 File.Delete(log);
             }
         }

@@ -76,6 +76,24 @@ namespace IXVEVO.Tests
     {
         private readonly Process _process;
 
+        /// <summary>The start's folder, where its native libraries and stand-ins lie (the tests' own folder).</summary>
+        public static readonly string ProgramFolder = Path.GetDirectoryName(typeof(HostProcess).Assembly.Location) + "/";
+
+        /// <summary>Runs the action with the folder given as the current folder.</summary>
+        public static void InFolder(string folder, Action action)
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+
         /// <summary>
         /// Writes a value into the registry of the start run in the work folder (Mono keeps HKCU
         /// under HOME and HKCR in MONO_REGISTRY_PATH); a key is "HKCU/..." or "HKCR/...".
@@ -104,7 +122,7 @@ namespace IXVEVO.Tests
             }
             string command = "mono IXVEVO.Host.exe '" + jobsFolder + "'";
             var start = inTerminal ? new ProcessStartInfo("script", "-qfec \"" + command + "\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
-            start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            start.WorkingDirectory = ProgramFolder;
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
@@ -189,7 +207,7 @@ namespace IXVEVO.Tests
         /// <summary>As the start does: the native libraries lie beside the program, and the factories are registered.</summary>
         public static void UseProgramFolder()
         {
-            AppSettings.HomeDirectory = System.IO.Path.GetDirectoryName(typeof(JobRecorder).Assembly.Location) + "/";
+            AppSettings.HomeDirectory = HostProcess.ProgramFolder;
             DesktopFactorySingleton.RegisterFactories();
         }
 
