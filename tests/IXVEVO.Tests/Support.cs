@@ -121,7 +121,8 @@ namespace IXVEVO.Tests
                 WriteRegistry(workFolder, "HKCU/Software/IXVEVO/IXVEVO Print Settings/" + value[0], value[1], "int", value[2]);
             }
             string command = "mono IXVEVO.Host.exe '" + jobsFolder + "'";
-            var start = inTerminal ? new ProcessStartInfo("script", "-qfec \"" + command + "\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
+            // exec: the shell (dash, where SHELL is not set) must not stay between the terminal and the start, or Ctrl+C ends it too
+            var start = inTerminal ? new ProcessStartInfo("script", "-qfec \"exec " + command + "\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
             start.WorkingDirectory = ProgramFolder;
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
