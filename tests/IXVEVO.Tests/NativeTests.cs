@@ -120,6 +120,28 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
+        public void NativeJobCancelledWhileTheLibraryEndsIt_IsCanceled_AndTheNextJobStillDelivers()
+        {
+            using (var dir = new TempFolder())
+            using (Printer held = new Printer(held: true), next = new Printer())
+            {
+                var recorder = new JobRecorder();
+                ContentJob job = JobRecorder.Build(Job(dir, "C", "Native", held.Address), recorder);
+                Task.Run(() => job.StartAsync());
+                // All bytes sent: the library's WriteEndPointDone now waits for the held printer's answer.
+                Assert.True(HostProcess.WaitFor(() => recorder.Events.OfType<DeliveryJobEvent>().Any(e => e.DeliveryEndPoint.Status.Bytes == (ulong)Content.Length)));
+                Thread.Sleep(500);
+                Assert.True(job.Execute(StateOperation.CancelJob));
+                Assert.Equal(ContentJobState.Canceled, job.State);
+                held.Release();
+                Assert.True(HostProcess.WaitFor(() => held.Jobs.Count == 1));
+                Thread.Sleep(500);
+                Assert.Equal(ContentJobState.Completed, JobRecorder.Run(Job(dir, "N", "Native", next.Address)));
+                Assert.True(next.Received(Content));
+            }
+        }
+
+        [Fact]
         public void MissingNativeLibrary_EndsTheJobInError()
         {
             using (var dir = new TempFolder())

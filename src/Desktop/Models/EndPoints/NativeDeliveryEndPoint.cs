@@ -47,6 +47,8 @@ namespace IXVEVO.Desktop.Models.EndPoints
         private const int DEFAULT_BUFFER_SIZE = 20480;
         private const string NATIVE_DELIVERY_DLL_NAME = "hpbippjobdelivery.dll";
 
+        private readonly object _callLock = new object();
+        private int _calls;
         private IntPtr _nativeDll;
         private bool? _initialized;
         private CreateDllEndPoint _create;
@@ -87,7 +89,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
         public override async Task<bool> ConnectAsync(ICancelToken cancelToken)
         {
             Validator.ThrowIfNullOrEmpty(Address, "Address");
-            bool connected = await Task.Run(() =>
+            bool connected = await Task.Run(() => CallLibrary(() =>
             {
                 if (!Initialize())
                 {
@@ -95,7 +97,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
                 }
                 Token = _create(Address, (int)ConnectionState);
                 return Token != IntPtr.Zero && _connect(Token);
-            });
+            }, false));
             if (connected)
             {
                 NotifyEndPointStatus(EndPointState.Success);
@@ -106,16 +108,20 @@ namespace IXVEVO.Desktop.Models.EndPoints
         /// <inheritdoc/>
         public override void Disconnect()
         {
-            if (Token != IntPtr.Zero)
+            CallLibrary(() =>
             {
-                _disconnect(Token);
-            }
+                if (Token != IntPtr.Zero)
+                {
+                    _disconnect(Token);
+                }
+                return true;
+            }, false);
         }
 
         /// <inheritdoc/>
         public override async Task WriteAsync(byte[] buffer, int count, ICancelToken cancelToken)
         {
-            if (!await Task.Run(() => _write(Token, buffer, (uint)count)))
+            if (!await Task.Run(() => CallLibrary(() => _write(Token, buffer, (uint)count), false)))
             {
                 throw new IOException("The native delivery to " + Address + " failed.");
             }
@@ -137,7 +143,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
         public override string GetEndPointStatusXml()
         {
             var xml = new StringBuilder(DEFAULT_BUFFER_SIZE);
-            return Token != IntPtr.Zero && _getStatusXml(Token, xml, (uint)xml.Capacity) ? xml.ToString() : null;
+            return CallLibrary(() => Token != IntPtr.Zero && _getStatusXml(Token, xml, (uint)xml.Capacity), false) ? xml.ToString() : null;
         }
 
         /// <summary>
@@ -145,11 +151,54 @@ namespace IXVEVO.Desktop.Models.EndPoints
         /// </summary>
         protected void WriteDoneNoNotifyOnComplete()
         {
-            NotifyEndPointStatus(_writeDone(Token) ? EndPointState.Complete : EndPointState.Error);
+            NotifyEndPointStatus(CallLibrary(() => _writeDone(Token), false) ? EndPointState.Complete : EndPointState.Error);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Releases the library's endpoint and the library now, or, while a call into it runs, when the last call returns.
+        /// </summary>
         protected override void DisposeUnmanagedResources()
+        {
+            lock (_callLock)
+            {
+                if (_calls == 0)
+                {
+                    ReleaseLibrary();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs a call into the library, or gives disposedResult once the endpoint is disposed; the last
+        /// call to return after Dispose releases the endpoint and the library.
+        /// </summary>
+        private T CallLibrary<T>(Func<T> call, T disposedResult)
+        {
+            lock (_callLock)
+            {
+                if (IsDisposed)
+                {
+                    return disposedResult;
+                }
+                _calls++;
+            }
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                lock (_callLock)
+                {
+                    if (--_calls == 0 && IsDisposed)
+                    {
+                        ReleaseLibrary();
+                    }
+                }
+            }
+        }
+
+        private void ReleaseLibrary()
         {
             if (Token != IntPtr.Zero)
             {
