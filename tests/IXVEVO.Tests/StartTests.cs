@@ -124,6 +124,25 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
+        public void PackageWhoseFirstJobFails_StillRunsItsNextJob_ThenRemovesTheContentFolder()
+        {
+            using (var dir = new TempFolder())
+            {
+                string jobs = dir.Path + "jobs/";
+                string a = dir.WriteJob("content", "A", ContentA, "MimeType_t=application/octet-stream", "DeliveryType_t=TcpIp",
+                                        "Address_t=127.0.0.1", "port=" + Printer.RefusingPort());
+                string b = FileJob(dir, "B", ContentB);
+                using (var host = new HostProcess(jobs, dir.Path))
+                {
+                    dir.WritePackage(jobs + "p.hpjpkg", true, a, b);
+                    Assert.True(HostProcess.WaitFor(() => !Directory.Exists(dir.Path + "content")));
+                    host.Stop();
+                }
+                Assert.Equal(ContentB, File.ReadAllBytes(dir.Path + "outB"));
+            }
+        }
+
+        [Fact]
         public void CtrlC_StopsTheStart()
         {
             using (var dir = new TempFolder())

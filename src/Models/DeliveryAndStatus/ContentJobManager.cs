@@ -71,13 +71,9 @@ namespace IXVEVO.Models.DeliveryAndStatus
         {
             var jobs = _jobs.Values.OfType<ContentJob>().ToList();
             bool ended = jobs.All(job => job.HasEnded);
-            if (jobs.Any(job => job.State == ContentJobState.Error))
+            if (ended)
             {
-                State = ContentJobPackageState.Error;
-            }
-            else if (ended)
-            {
-                State = ContentJobPackageState.Processed;
+                State = jobs.Any(job => job.State == ContentJobState.Error) ? ContentJobPackageState.Error : ContentJobPackageState.Processed;
             }
             return ended;
         }
