@@ -3,8 +3,9 @@
  * computed from its input: a header line that records what it was given (job id, conversion types,
  * print and accounting tickets, MTI job config file), the input with ASCII letters upper-cased, and a
  * trailer with the byte count. The converted bytes are streamed back through the filter's callback,
- * the trailer with endOfJob. When the environment names a file in SDKFILTER_RECORD, each call is
- * appended to it as a line.
+ * the trailer with endOfJob. When the environment names a file in SDKFILTER_RECORD, the
+ * InitJobStreaming, SetJobConversionTypes, CancelStreaming and CloseStreaming calls are appended to it,
+ * one line each.
  */
 #include <ctype.h>
 #include <pthread.h>

@@ -221,6 +221,17 @@ typedef struct ip_adapter_info {
     int32_t LeaseExpires;
 } IP_ADAPTER_INFO;
 
+/* Whether a is the first IPv4 address of its adapter: each adapter is listed once, with that address. */
+static int first_ipv4(struct ifaddrs *list, struct ifaddrs *a)
+{
+    if (!a->ifa_addr || a->ifa_addr->sa_family != AF_INET)
+        return 0;
+    for (; list != a; list = list->ifa_next)
+        if (list->ifa_addr && list->ifa_addr->sa_family == AF_INET && strcmp(list->ifa_name, a->ifa_name) == 0)
+            return 0;
+    return 1;
+}
+
 uint32_t GetAdaptersInfo(IP_ADAPTER_INFO *adapters, int64_t *bufferLength)
 {
     struct ifaddrs *list, *a;
@@ -228,7 +239,7 @@ uint32_t GetAdaptersInfo(IP_ADAPTER_INFO *adapters, int64_t *bufferLength)
     if (getifaddrs(&list) != 0)
         return ERROR_NO_DATA;
     for (a = list; a; a = a->ifa_next)
-        if (a->ifa_addr && a->ifa_addr->sa_family == AF_INET)
+        if (first_ipv4(list, a))
             count++;
     int64_t needed = (int64_t)sizeof(IP_ADAPTER_INFO) * count;
     if (count == 0 || !adapters || *bufferLength < needed) {
@@ -239,7 +250,7 @@ uint32_t GetAdaptersInfo(IP_ADAPTER_INFO *adapters, int64_t *bufferLength)
     memset(adapters, 0, needed);
     int i = 0;
     for (a = list; a; a = a->ifa_next) {
-        if (!a->ifa_addr || a->ifa_addr->sa_family != AF_INET)
+        if (!first_ipv4(list, a))
             continue;
         IP_ADAPTER_INFO *info = &adapters[i];
         info->Next = ++i < count ? &adapters[i] : NULL;
