@@ -129,5 +129,33 @@ namespace IXVEVO.Tests
                 Assert.True(printer.Received(Content));
             }
         }
+
+        [Fact]
+        public void Observers_StayWithTheEndPoint_AfterAFailedConnect_AndAfterADisconnect()
+        {
+            using (var printer = new Printer())
+            using (var cancel = new CancelTokenSource())
+            {
+                HostProcess.InFolder(HostProcess.ProgramFolder, () =>
+                {
+                    var refused = new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", "127.0.0.1:" + Printer.RefusingPort()), new Adapters(NetworkType.Ethernet), "test");
+                    var recorder = new JobRecorder();
+                    refused.Subscribe(recorder);
+                    Assert.False(refused.ConnectAsync(cancel.Token).Result);
+                    Assert.False(refused.ConnectAsync(cancel.Token).Result);
+                    Assert.Equal(2, recorder.Events.OfType<DeliveryJobEvent>().Count(e => e.DeliveryEndPoint.Status.State == EndPointState.Error));
+
+                    var endPoint = new JetAdvantageEndPoint(Delivery.Attributes("DestinationAddress", printer.Address), new Adapters(NetworkType.Ethernet), "test");
+                    recorder = new JobRecorder();
+                    endPoint.Subscribe(recorder);
+                    Assert.True(endPoint.ConnectAsync(cancel.Token).Result);
+                    endPoint.Disconnect();
+                    Assert.True(endPoint.ConnectAsync(cancel.Token).Result);
+                    endPoint.WriteDone();
+                    Assert.True(recorder.Completed.IsSet);
+                    endPoint.Dispose();
+                });
+            }
+        }
     }
 }

@@ -158,10 +158,12 @@ namespace IXVEVO.Tests
                 Assert.True(service.WaitForNetworkAddressChangeAsync(adapter, cancel.Token).Wait(5000));
                 Assert.True(service.WaitForNetworkAddressChangeAsync(adapter, cancel.Token).Result);
 
-                Task<bool> wait = Task.Run(() => new UnavailableNetwork().WaitForNetworkAddressChangeAsync(adapter, cancel.Token));
-                Assert.False(wait.Wait(500));
+                var unavailable = new UnavailableNetwork();
+                Func<Task<bool>> wait = () => Task.Factory.StartNew(() => unavailable.WaitForNetworkAddressChangeAsync(adapter, cancel.Token).Result, TaskCreationOptions.LongRunning);
+                Task<bool>[] waits = { wait(), wait() };
+                Assert.Equal(-1, Task.WaitAny(waits, 500));
                 cancel.Cancel();
-                Assert.False(wait.Result);
+                Assert.All(waits, wait => Assert.False(wait.Result));
             }
         }
     }

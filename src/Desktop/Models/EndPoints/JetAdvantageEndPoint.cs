@@ -7,6 +7,7 @@ using IXVEVO.Models.Events.Interfaces;
 using IXVEVO.Models.Network.Interfaces;
 using IXVEVO.Models.Observe.Interfaces;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -58,6 +59,11 @@ namespace IXVEVO.Desktop.Models.EndPoints
         /// Store an instance of the HPJetAdvantageEndPoint type as an interface.
         /// </summary>
         protected IEndPoint<IEvent> _jaAssemblyEndPoint;
+
+        /// <summary>
+        /// Store the observers handed on to the SDK endpoint, to take back when it is dropped.
+        /// </summary>
+        private readonly List<IHPObserver<IEvent>> _assemblyObservers = new List<IHPObserver<IEvent>>();
 
         /// <summary>
         /// Initialize a new insteance of the JetAdvantageEndPoint class.
@@ -125,11 +131,10 @@ namespace IXVEVO.Desktop.Models.EndPoints
             {
                 if (_jaAssemblyEndPoint != null)
                 {
-                    // The SDK endpoint is disconnected before it is disposed. It is then nulled so
+                    // The SDK endpoint is disconnected before it is released. It is then nulled so
                     // that later writes and status calls treat this instance as unconnected.
                     _jaAssemblyEndPoint.Disconnect();
-                    _jaAssemblyEndPoint.Dispose();
-                    _jaAssemblyEndPoint = null;
+                    ReleaseAssemblyEndPoint();
                 }
                 _connected = false;
             }
@@ -223,7 +228,8 @@ namespace IXVEVO.Desktop.Models.EndPoints
         {
             Validator.ThrowIfNull(observer, nameof(observer));
             // Before connect, observers are kept by the base class and moved to the SDK endpoint
-            // on connect. After connect, they go straight to the SDK endpoint.
+            // on connect. After connect, they go straight to the SDK endpoint. Either way they
+            // come back to the base class when the SDK endpoint is dropped.
             if (_jaAssemblyEndPoint is null)
             {
                 base.Subscribe(observer);
@@ -231,12 +237,38 @@ namespace IXVEVO.Desktop.Models.EndPoints
             else
             {
                 _jaAssemblyEndPoint.Subscribe(observer);
+                RegisterUnsubscribeAction(observer);
             }
         }
 
         private void RegisterUnsubscribeAction(IHPObserver<IEvent> observer)
         {
             base.Unsubscribe(observer);
+            lock (_assemblyObservers)
+            {
+                if (!_assemblyObservers.Contains(observer))
+                {
+                    _assemblyObservers.Add(observer);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Dispose of the SDK endpoint and take back the observers handed on to it, so that
+        /// they hear of this instance's states again and move on with the next connect.
+        /// </summary>
+        private void ReleaseAssemblyEndPoint()
+        {
+            lock (_assemblyObservers)
+            {
+                foreach (IHPObserver<IEvent> observer in _assemblyObservers)
+                {
+                    base.Subscribe(observer);
+                }
+                _assemblyObservers.Clear();
+            }
+            _jaAssemblyEndPoint?.Dispose();
+            _jaAssemblyEndPoint = null;
         }
 
         /// <summary>
@@ -249,6 +281,10 @@ namespace IXVEVO.Desktop.Models.EndPoints
 
             // The observer may be registered in either place, so both are cleared.
             base.Unsubscribe(observer);
+            lock (_assemblyObservers)
+            {
+                _assemblyObservers.Remove(observer);
+            }
             if (!(_jaAssemblyEndPoint is null))
             {
                 _jaAssemblyEndPoint.Unsubscribe(observer);
@@ -371,7 +407,8 @@ namespace IXVEVO.Desktop.Models.EndPoints
                         IAssemblyEndPoint proxy = asm as IAssemblyEndPoint;
 
                         // Both interfaces must be implemented and initialization must succeed.
-                        // Otherwise no observers are moved and success stays false.
+                        // Otherwise no observers are moved, the SDK instance is released and
+                        // success stays false.
                         if (!(_jaAssemblyEndPoint is null) && !(proxy is null) && proxy.InitializeEndPoint(_deliveryAttributes, _connectivityService))
                         {
                             // The cast throws if DestinationAddress is not a string. The catch
@@ -395,18 +432,22 @@ namespace IXVEVO.Desktop.Models.EndPoints
                             success = await _jaAssemblyEndPoint.ConnectAsync(cancelToken);
                             if (!success)
                             {
-                                // A failed connect drops the SDK endpoint. Later writes then
-                                // report Error, and Subscribe falls back to the base observer
-                                // list.
-                                _jaAssemblyEndPoint.Dispose();
-                                _jaAssemblyEndPoint = null;
+                                // A failed connect drops the SDK endpoint and takes its observers
+                                // back. Later writes then report Error, and Subscribe falls back
+                                // to the base observer list.
+                                ReleaseAssemblyEndPoint();
                             }
+                        }
+                        else
+                        {
+                            ReleaseAssemblyEndPoint();
                         }
                     }
                 }
                 catch (Exception)
                 {
-                    // intentionally empty; fall into returning
+                    // A failed connect: the SDK endpoint is dropped as above.
+                    ReleaseAssemblyEndPoint();
                 }
             }
 

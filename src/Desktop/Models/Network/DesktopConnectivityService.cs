@@ -244,9 +244,9 @@ namespace IXVEVO.Desktop.Models.Network
         #region Private Members
 
         /// <summary>
-        /// The event to govern availability
+        /// The event to govern availability, shared by all waiters
         /// </summary>
-        private ManualResetEvent _waitForNetworkAvailable;
+        private readonly ManualResetEvent _waitForNetworkAvailable = new ManualResetEvent(false);
 
         #endregion
 
@@ -312,9 +312,8 @@ namespace IXVEVO.Desktop.Models.Network
             // WaitAny below blocks the calling thread.
             await Task.Delay(0);
 
-            // A fresh, unsignaled event is made per call. DoAvailabilityChanged signals whichever
-            // event this field holds at that moment.
-            _waitForNetworkAvailable = new ManualResetEvent(false);
+            // Every waiter waits on the one event, which DoAvailabilityChanged sets while the
+            // network is available and resets while it is not.
             bool result = true;
                 
             // When the network is already available, the method returns true without waiting.
@@ -331,11 +330,6 @@ namespace IXVEVO.Desktop.Models.Network
                     result = false;
                 }
             }
-
-            // The field is cleared so that DoAvailabilityChanged, which checks for null, stops
-            // signaling this event.
-            _waitForNetworkAvailable.Dispose();
-            _waitForNetworkAvailable = null;
 
             return result;
         }
@@ -369,14 +363,21 @@ namespace IXVEVO.Desktop.Models.Network
                 throw new InvalidOperationException(string.Format("Error while calling GetBestInterface(). Error={0}", result));
             }
 
-            // Gets the struct of the adapter data by acccessing the indexed adapter info
-            var info = AdapterInfo.IndexedIpAdapterInfos[indexToAdapter];
+            // Gets the struct of the adapter data by acccessing the indexed adapter info; an
+            // adapter added after that snapshot is looked up in the current list
+            UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO info;
+            if (!AdapterInfo.IndexedIpAdapterInfos.TryGetValue(indexToAdapter, out info))
+            {
+                info = AdapterInfo.RetrieveAdapters().FirstOrDefault(o => (uint)o.Index == indexToAdapter);
+            }
 
             // The id is the guid in the adapter name string
             var adapters = NetworkInterface.GetAllNetworkInterfaces().ToDictionary(o => o.Id);
 
-            // returns the correct adapter
-            return CreateAdapter(adapters[info.AdapterName]);
+            // returns the correct adapter, or null (CreateAdapter of no interface) when none has the name
+            NetworkInterface nic;
+            adapters.TryGetValue(info.AdapterName ?? string.Empty, out nic);
+            return CreateAdapter(nic);
         }
 
         /// <summary>
@@ -544,11 +545,15 @@ namespace IXVEVO.Desktop.Models.Network
             // the latest value.
             _isAvailable = NetworkStatus.IsAvailable;
 
-            // Only a change to available releases a waiter. Becoming unavailable leaves any waiter
-            // blocked.
-            if (_isAvailable && _waitForNetworkAvailable != null)
+            // Only a change to available releases the waiters. Becoming unavailable leaves any
+            // waiter blocked.
+            if (_isAvailable)
             {
                 _waitForNetworkAvailable.Set();
+            }
+            else
+            {
+                _waitForNetworkAvailable.Reset();
             }
         }
 
