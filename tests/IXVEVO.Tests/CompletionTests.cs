@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus;
 using IXVEVO.Models.Core;
 using IXVEVO.Models.DeliveryAndStatus;
@@ -110,6 +111,54 @@ namespace IXVEVO.Tests
                     Assert.False(DesktopJobMonitor.HasPendingJobs());
                     File.WriteAllText(dir.Path + "p.hpjpkg", "");
                     Assert.True(DesktopJobMonitor.HasPendingJobs());
+                }
+                finally
+                {
+                    AppSettings.JobsDirectory = jobs;
+                }
+            }
+        }
+
+        private class Monitor : DesktopJobMonitor
+        {
+            public Monitor(DesktopContentJobManager manager)
+                : base(manager)
+            {
+            }
+
+            public override bool IsAnotherMonitorRunning()
+            {
+                return false;
+            }
+
+            protected override void SetMonitorRunning(bool set)
+            {
+            }
+        }
+
+        [Fact]
+        public void StoppedMonitor_StartedAgain_ProcessesANewPackage()
+        {
+            using (var dir = new TempFolder())
+            using (var manager = new DesktopContentJobManager(new DesktopContentJobQueue()))
+            {
+                string jobs = AppSettings.JobsDirectory;
+                try
+                {
+                    JobRecorder.UseProgramFolder();
+                    AppSettings.JobsDirectory = dir.Path + "jobs/";
+                    using (var monitor = new Monitor(manager))
+                    {
+                        Task run = monitor.StartAsync();
+                        Assert.True(HostProcess.WaitFor(() => monitor.IsRunning));
+                        monitor.Stop();
+                        run.Wait();
+                        run = monitor.StartAsync();
+                        dir.WritePackage(AppSettings.JobsDirectory + "p.hpjpkg", true, dir.WriteJob("content", "A", new byte[10], "MimeType_t=text/plain", "DeliveryType_t=File", "DestFileName_t=" + dir.Path + "out"));
+                        Assert.True(HostProcess.WaitFor(() => File.Exists(dir.Path + "out"), 10));
+                        monitor.Stop();
+                        run.Wait();
+                    }
                 }
                 finally
                 {

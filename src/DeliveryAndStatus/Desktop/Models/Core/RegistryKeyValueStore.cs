@@ -156,10 +156,9 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.Core
 
 				if ((val != null) && !VALUE_DOES_NOT_EXIST.Equals(val))
 				{
-					// A REG_DWORD comes back as Int32, so 0xFFFFFFFF arrives as -1 and
-					// Convert.ToUInt32 throws OverflowException; non-numeric strings throw
-					// FormatException.
-					value = Convert.ToUInt32(val);
+					// A REG_DWORD comes back as Int32, so 0xFFFFFFFF arrives as -1 and is taken
+					// back as its unsigned bits; non-numeric strings throw FormatException.
+					value = val is int ? unchecked((uint)(int)val) : Convert.ToUInt32(val);
 					result = true;
 				}
 			}
@@ -187,9 +186,8 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.Core
 			if (key != null)
 			{
 				string val = key.GetValue(valueName, VALUE_DOES_NOT_EXIST) as string;
-				// A non-string value passes this check, so value becomes null while true is
-				// returned.
-				if (val != VALUE_DOES_NOT_EXIST)
+				// A non-string value such as a DWORD gives null here and is reported as not found.
+				if ((val != null) && (val != VALUE_DOES_NOT_EXIST))
 				{
 					value = val;
 					result = true;
@@ -218,15 +216,20 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.Core
 
 			if (key != null)
 			{
-				// No sentinel is used here: a missing value comes back null and gives false.
-				object val = key.GetValue(valueName);
-				if (val != null)
+				try
 				{
-					value = Convert.ToUInt32(val);
-					result = true;
+					// No sentinel is used here: a missing value comes back null and gives false.
+					object val = key.GetValue(valueName);
+					if (val != null)
+					{
+						value = val is int ? unchecked((uint)(int)val) : Convert.ToUInt32(val);
+						result = true;
+					}
 				}
-
-				key.Close();
+				finally
+				{
+					key.Close();
+				}
 			}
 
 			return result;

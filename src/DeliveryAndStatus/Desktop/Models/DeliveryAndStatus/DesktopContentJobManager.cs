@@ -206,16 +206,16 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                 if (regKey != null)
                 {
                     var val = regKey.GetValue("InactiveJobsTimeout");
-                    // Only positive timeouts are applied; zero, negative or missing values keep
-                    // the base default. The cast assumes a DWORD value.
-                    if (val != null && (int)val > 0)
+                    // Only positive timeouts are applied; zero, negative, missing or non-DWORD
+                    // values keep the base default.
+                    if (val is int && (int)val > 0)
                     {
                         InactiveJobsTimeoutInSeconds = (int)val;
                     }
                     val = regKey.GetValue("EnableEndPointMonitor");
                     // The endpoint monitor is only ever turned off here, when the value is exactly
                     // 0; any other value leaves the current setting.
-                    if (val != null && (int)val == 0)
+                    if (val is int && (int)val == 0)
                     {
                         AppSettings.EnableEndPointMonitor = false;
                     }
@@ -228,8 +228,8 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                 {
                     var val = regKey.GetValue("JobDirLifetime");
                     // Zero is accepted and means job folders are deleted without waiting; negative
-                    // values are ignored.
-                    if (val != null && (int)val >= 0)
+                    // and non-DWORD values are ignored.
+                    if (val is int && (int)val >= 0)
                     {
                         JobDirectoryLifetime = (int)val;
                     }

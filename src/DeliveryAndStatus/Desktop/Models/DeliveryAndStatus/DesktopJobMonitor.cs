@@ -158,6 +158,8 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                     // Set the monitor as running
                     SetMonitorRunning(true);
 
+                    // A Stop of an earlier run left the stop event set
+                    _stop.Reset();
                     this.IsRunning = true;
 
                     // Watch for any existing package files
@@ -232,9 +234,15 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
 
                     // Wait until all the tasks are complete
                     _lock.Wait();
-                    Task.WaitAll(tasks.ToArray());
-                    this.IsRunning = false;
-                    _lock.Release();
+                    try
+                    {
+                        Task.WaitAll(tasks.ToArray());
+                    }
+                    finally
+                    {
+                        this.IsRunning = false;
+                        _lock.Release();
+                    }
 
                 });
         }
@@ -273,8 +281,10 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                             var value = (int)pid;
                             if (value != 0)
                             {
-                                var process = Process.GetProcessById(value);
-                                bFlag = !process.HasExited;
+                                using (var process = Process.GetProcessById(value))
+                                {
+                                    bFlag = !process.HasExited;
+                                }
                             }
                         }
                     }
@@ -343,6 +353,10 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
             {
                 ((DisposableBase)_cancelSource).Dispose();
             }
+
+            _watcher.Dispose();
+            _jobPkgReady.Dispose();
+            _lock.Dispose();
         }
 
         #endregion
@@ -542,7 +556,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
             {
                 foreach (var path in Directory.EnumerateFiles(_watcher.Path, _watcher.Filter))
                 {
-                    bAdded = TryAddPackage(path);
+                    bAdded |= TryAddPackage(path);
                 }
             }
             catch (Exception)

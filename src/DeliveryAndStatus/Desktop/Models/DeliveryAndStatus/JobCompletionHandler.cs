@@ -119,12 +119,14 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
         protected virtual string GetDefaultBrowser()
         {
             string browserPath = null;
+            RegistryKey subKey = null;
 
             try
             {
-                RegistryKey subKey = Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false);
+                subKey = Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false);
 
-                if (subKey != null)
+                // A key without a default value names no browser
+                if (subKey != null && subKey.GetValue(null) != null)
                 {
                     browserPath = subKey.GetValue(null).ToString().ToLower(CultureInfo.CurrentCulture).Replace("\"", "");
 
@@ -133,13 +135,15 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                         var bpIndexOfEXE = browserPath.LastIndexOf("exe", StringComparison.CurrentCulture);
                         browserPath = browserPath.Substring(0, bpIndexOfEXE + "exe".Length);
                     }
-
-                    subKey.Close();
                 }
             }
             catch (ArgumentNullException)
             {
                 browserPath = null;
+            }
+            finally
+            {
+                subKey?.Close();
             }
 
             return browserPath;

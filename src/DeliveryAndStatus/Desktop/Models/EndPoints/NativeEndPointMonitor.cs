@@ -236,7 +236,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.EndPoints
 
             if (updateInterval > 0)
             {
-                UpdateIntervalInSeconds = updateInterval;
+                ret = UpdateIntervalInSeconds = updateInterval;
 
 
                 // The stored interval always changes for a nonzero value, but the native monitor
@@ -467,8 +467,9 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.EndPoints
                         if (!_running)
                         {
                             // A monitor that failed to start is released and its token cleared, so
-                            // the next start creates a fresh one.
+                            // the next start creates a fresh one with a fresh callback handle.
                             DisposeMonitor();
+                            _callbackHandle.Free();
                         }
                     }
                 }
