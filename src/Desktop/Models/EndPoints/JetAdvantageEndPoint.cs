@@ -407,8 +407,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
                         IAssemblyEndPoint proxy = asm as IAssemblyEndPoint;
 
                         // Both interfaces must be implemented and initialization must succeed.
-                        // Otherwise no observers are moved, the SDK instance is released and
-                        // success stays false.
+                        // Otherwise no observers are moved and success stays false.
                         if (!(_jaAssemblyEndPoint is null) && !(proxy is null) && proxy.InitializeEndPoint(_deliveryAttributes, _connectivityService))
                         {
                             // The cast throws if DestinationAddress is not a string. The catch
@@ -430,25 +429,21 @@ namespace IXVEVO.Desktop.Models.EndPoints
                             // local property.
                             UpdateAdapter();
                             success = await _jaAssemblyEndPoint.ConnectAsync(cancelToken);
-                            if (!success)
-                            {
-                                // A failed connect drops the SDK endpoint and takes its observers
-                                // back. Later writes then report Error, and Subscribe falls back
-                                // to the base observer list.
-                                ReleaseAssemblyEndPoint();
-                            }
-                        }
-                        else
-                        {
-                            ReleaseAssemblyEndPoint();
                         }
                     }
                 }
                 catch (Exception)
                 {
-                    // A failed connect: the SDK endpoint is dropped as above.
-                    ReleaseAssemblyEndPoint();
+                    // intentionally empty; fall into returning
                 }
+            }
+
+            if (!success)
+            {
+                // A failed connect (a failed initialization or an exception too) drops the SDK
+                // endpoint and takes its observers back. Later writes then report Error, and
+                // Subscribe falls back to the base observer list.
+                ReleaseAssemblyEndPoint();
             }
 
             return success;

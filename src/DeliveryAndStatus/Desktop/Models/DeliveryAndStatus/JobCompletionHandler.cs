@@ -126,9 +126,10 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                 subKey = Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false);
 
                 // A key without a default value names no browser
-                if (subKey != null && subKey.GetValue(null) != null)
+                object command = subKey?.GetValue(null);
+                if (command != null)
                 {
-                    browserPath = subKey.GetValue(null).ToString().ToLower(CultureInfo.CurrentCulture).Replace("\"", "");
+                    browserPath = command.ToString().ToLower(CultureInfo.CurrentCulture).Replace("\"", "");
 
                     if (!browserPath.EndsWith("exe"))
                     {
