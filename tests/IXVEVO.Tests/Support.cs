@@ -155,7 +155,9 @@ namespace IXVEVO.Tests
 
         public int WaitForExit()
         {
-            Assert.True(_process.WaitForExit(30000), "the start did not stop");
+            // Mono's shutdown now and then waits for an idle thread-pool worker's timeout (seen: 47 s
+            // after "Stopped."); a start that never ends still fails here.
+            Assert.True(_process.WaitForExit(90000), "the start did not stop");
             return _process.ExitCode;
         }
 
