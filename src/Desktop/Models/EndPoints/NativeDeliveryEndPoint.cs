@@ -97,7 +97,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
                 }
                 Token = _create(Address, (int)ConnectionState);
                 return Token != IntPtr.Zero && _connect(Token);
-            }, false));
+            }));
             if (connected)
             {
                 NotifyEndPointStatus(EndPointState.Success);
@@ -115,13 +115,13 @@ namespace IXVEVO.Desktop.Models.EndPoints
                     _disconnect(Token);
                 }
                 return true;
-            }, false);
+            });
         }
 
         /// <inheritdoc/>
         public override async Task WriteAsync(byte[] buffer, int count, ICancelToken cancelToken)
         {
-            if (!await Task.Run(() => CallLibrary(() => _write(Token, buffer, (uint)count), false)))
+            if (!await Task.Run(() => CallLibrary(() => _write(Token, buffer, (uint)count))))
             {
                 throw new IOException("The native delivery to " + Address + " failed.");
             }
@@ -143,7 +143,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
         public override string GetEndPointStatusXml()
         {
             var xml = new StringBuilder(DEFAULT_BUFFER_SIZE);
-            return CallLibrary(() => Token != IntPtr.Zero && _getStatusXml(Token, xml, (uint)xml.Capacity), false) ? xml.ToString() : null;
+            return CallLibrary(() => Token != IntPtr.Zero && _getStatusXml(Token, xml, (uint)xml.Capacity)) ? xml.ToString() : null;
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace IXVEVO.Desktop.Models.EndPoints
         /// </summary>
         protected void WriteDoneNoNotifyOnComplete()
         {
-            NotifyEndPointStatus(CallLibrary(() => _writeDone(Token), false) ? EndPointState.Complete : EndPointState.Error);
+            NotifyEndPointStatus(CallLibrary(() => _writeDone(Token)) ? EndPointState.Complete : EndPointState.Error);
         }
 
         /// <summary>
@@ -169,16 +169,16 @@ namespace IXVEVO.Desktop.Models.EndPoints
         }
 
         /// <summary>
-        /// Runs a call into the library, or gives disposedResult once the endpoint is disposed; the last
+        /// Runs a call into the library, or gives false once the endpoint is disposed; the last
         /// call to return after Dispose releases the endpoint and the library.
         /// </summary>
-        private T CallLibrary<T>(Func<T> call, T disposedResult)
+        private bool CallLibrary(Func<bool> call)
         {
             lock (_callLock)
             {
                 if (IsDisposed)
                 {
-                    return disposedResult;
+                    return false;
                 }
                 _calls++;
             }
