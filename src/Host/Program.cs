@@ -26,6 +26,9 @@ namespace IXVEVO.Host
                 Console.Error.WriteLine("usage: IXVEVO.Host.exe JOBS_FOLDER");
                 return 2;
             }
+            // Mono makes the console's writers on first use; made while another thread first uses a
+            // writer, stdout's could lack its line end (NullReferenceException): make them first.
+            Console.Out.Flush();
             int exitCode = 0;
             AppSettings.JobsDirectory = Path.GetFullPath(args[0]);
             Directory.SetCurrentDirectory(AppSettings.HomeDirectory);
@@ -36,6 +39,8 @@ namespace IXVEVO.Host
             {
                 var monitor = container.GetExportedValue<IJobMonitor>();
                 Task run = monitor.StartAsync();
+                // The monitor takes a Stop only once it runs (or it ended: another start's monitor runs).
+                SpinWait.SpinUntil(() => ((DesktopJobMonitor)monitor).IsRunning || run.IsCompleted);
                 Console.CancelKeyPress += (sender, e) =>
                 {
                     e.Cancel = true;
