@@ -194,29 +194,29 @@ namespace IXVEVO.Desktop.Models.Network
                 var bufferSize = (long)Marshal.SizeOf(typeof(UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO));
 
                 // Allocate memory from the unmanaged memory of the process
-                IntPtr sizePointer = Marshal.AllocHGlobal(new IntPtr(bufferSize));
+                IntPtr adapterBuffer = Marshal.AllocHGlobal(new IntPtr(bufferSize));
                 // The first call passes room for exactly one adapter. On ERROR_BUFFER_OVERFLOW the
                 // call writes the required size back into bufferSize.
-                int res = UnsafeNetInfoNativeMethods.GetAdaptersInfo(sizePointer, ref bufferSize);
+                int res = UnsafeNetInfoNativeMethods.GetAdaptersInfo(adapterBuffer, ref bufferSize);
 
                 // Get the value of the allocated memory pointer
-                IntPtr currentIndex = sizePointer;
+                IntPtr currentAdapter = adapterBuffer;
 
                 // Only one retry is made. If the native call fails again, res stays non-zero and
                 // the returned list is empty.
                 if (res == UnsafeNetInfoNativeMethods.ERROR_BUFFER_OVERFLOW)
                 {
                     // Reallocate the buffer with a new value
-                    sizePointer = Marshal.ReAllocHGlobal(sizePointer, new IntPtr(bufferSize));
+                    adapterBuffer = Marshal.ReAllocHGlobal(adapterBuffer, new IntPtr(bufferSize));
 
                     // Get the adapter list again
-                    res = UnsafeNetInfoNativeMethods.GetAdaptersInfo(sizePointer, ref bufferSize);
+                    res = UnsafeNetInfoNativeMethods.GetAdaptersInfo(adapterBuffer, ref bufferSize);
                 }
 
                 if (res == 0)
                 {
                     // Re-read after the possible ReAllocHGlobal, which may move the block.
-                    currentIndex = sizePointer;
+                    currentAdapter = adapterBuffer;
 
                     // Convert each IP_ADAPTER_INFO to a .NET structure.
                     // Adapters are returned as a linked list so follow the Next pointer to get the next device
@@ -224,17 +224,17 @@ namespace IXVEVO.Desktop.Models.Network
                     {
                         // PtrToStructure copies the strings and the byte array into managed
                         // memory, so the list stays usable after the buffer is freed below.
-                        var adapterInfo = (UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO)Marshal.PtrToStructure(currentIndex, typeof(UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO));
+                        var adapterInfo = (UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO)Marshal.PtrToStructure(currentAdapter, typeof(UnsafeNetInfoNativeMethods.IP_ADAPTER_INFO));
                         adaptersList.Add(adapterInfo);
                         // Next points to the next record inside the same buffer and is IntPtr.Zero
                         // on the last one.
-                        currentIndex = adapterInfo.Next;
+                        currentAdapter = adapterInfo.Next;
                     }
-                    while (currentIndex != IntPtr.Zero);
+                    while (currentAdapter != IntPtr.Zero);
                 }
 
                 // Free the unmanaged memory
-                Marshal.FreeHGlobal(sizePointer);
+                Marshal.FreeHGlobal(adapterBuffer);
 
                 return adaptersList;
             }

@@ -266,7 +266,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
         /// <returns></returns>
         public virtual bool IsAnotherMonitorRunning()
         {
-            bool bFlag = false;
+            bool isAnotherRunning = false;
 
             // Read the value from the user registry and look up the process if it exists
             try
@@ -283,7 +283,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                             {
                                 using (var process = Process.GetProcessById(value))
                                 {
-                                    bFlag = !process.HasExited;
+                                    isAnotherRunning = !process.HasExited;
                                 }
                             }
                         }
@@ -295,7 +295,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                 // Process registry does not exist (quietly)
             }
 
-            return bFlag;
+            return isAnotherRunning;
         }
 
         /// <summary>

@@ -82,10 +82,10 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
 			{
 				// Entries that are not ContentJob are skipped and count as complete, so an empty
 				// package reports true.
-				var ctentJob = package.ContentJobs[key] as ContentJob;
-				if (ctentJob != null)
+				var contentJob = package.ContentJobs[key] as ContentJob;
+				if (contentJob != null)
 				{
-					if (!IsCompleted(ctentJob.JobConfiguration))
+					if (!IsCompleted(contentJob.JobConfiguration))
 					{
 						allCompleted = false;
 						break;
