@@ -112,7 +112,7 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus
             {
                 foreach (var factory in _singleton._factories.Values)
                 {
-                    ((IFactory)factory).TryDisposeObject();
+                    factory.TryDisposeObject();
                 }
                 // Both references are cleared so the next access to Instance builds a fresh
                 // singleton whose factories must be registered again.

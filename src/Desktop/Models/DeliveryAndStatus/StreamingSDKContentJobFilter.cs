@@ -142,7 +142,7 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus
 
                         // The native call can re-enter SDKStreamingCallback for output chunks
                         // before it returns. ReadDone is passed as the end-of-job flag.
-                        doMore = _jobCallback(_driverToken, buffer, (uint)(count), ReadDone) && !WasCancelled(cancelToken);
+                        doMore = _jobCallback(_driverToken, buffer, (uint)count, ReadDone) && !WasCancelled(cancelToken);
                         NotifyOnNext(new ContentJobFilterStateEvent(this, State = FilterState.Processing, (uint)count));
                     }
                     catch (Exception ex)

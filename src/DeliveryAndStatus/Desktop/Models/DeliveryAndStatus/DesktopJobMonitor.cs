@@ -351,7 +351,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
 
             if (_cancelSource != null)
             {
-                ((DisposableBase)_cancelSource).Dispose();
+                _cancelSource.Dispose();
             }
 
             _watcher.Dispose();
