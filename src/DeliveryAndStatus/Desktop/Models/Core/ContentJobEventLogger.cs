@@ -56,9 +56,8 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.Core
 
       public void OnError(Exception error, IHPObservable<IEvent> observable)
       {
-         string msg = error.Message;
          // Only the exception message is logged, with no stack trace or inner exceptions.
-         WriteToLogfile(string.Format("\t{0}- Exception Caught: \n\n{1}", observable.GetType().Name, msg));
+         WriteToLogfile(string.Format("\t{0}- Exception Caught: \n\n{1}", observable.GetType().Name, error.Message));
       }
 
       /// <summary>

@@ -44,8 +44,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus
                 // are marked complete in OnNext.
                 if (job.State == ContentJobState.Error)
                 {
-                    var t = new JobCompletionHandler(job.JobConfiguration);
-                    t.ProcessJobCompleteAgents();
+                    new JobCompletionHandler(job.JobConfiguration).ProcessJobCompleteAgents();
                     //the observer used to  watch for this may have been removed, just make sure this cleanupevent is unsubscribed
                     job.Unsubscribe(this);
                 }

@@ -37,10 +37,7 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus.Delivery
             if (cancelToken.IsCancellationRequested)
                 return null;
 
-            TcpIpEndPoint retVal = null;
-            retVal = new TcpIpEndPoint(delivery.Attributes, ConnectivityService);
-
-            return retVal;
+            return new TcpIpEndPoint(delivery.Attributes, ConnectivityService);
         }
 
         /// <summary>

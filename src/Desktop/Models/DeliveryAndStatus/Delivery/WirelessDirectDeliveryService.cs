@@ -105,9 +105,7 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus.Delivery
 
             // Wireless direct jobs are sent through an IPPS endpoint, addressed by the SSID
             // attribute key.
-            IEndPoint<IEvent> temp = new IXVEVO.Desktop.Models.EndPoints.IppsAuthDeliveryEndPoint(delivery.Attributes, ConnectivityService, AddressKeyName);
-
-            return temp;
+            return new IXVEVO.Desktop.Models.EndPoints.IppsAuthDeliveryEndPoint(delivery.Attributes, ConnectivityService, AddressKeyName);
         }
     }
 }

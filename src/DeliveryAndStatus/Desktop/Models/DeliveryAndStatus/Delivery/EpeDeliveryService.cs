@@ -43,9 +43,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.DeliveryAndStatus.Delivery
 
             // AddressKeyName comes from the base service and tells the endpoint which attribute
             // holds the target address.
-            IEndPoint<IEvent> temp = new EpeDeliveryEndPoint(delivery.Attributes, ConnectivityService, AddressKeyName);
-
-            return temp;
+            return new EpeDeliveryEndPoint(delivery.Attributes, ConnectivityService, AddressKeyName);
         }
         #endregion
     }
