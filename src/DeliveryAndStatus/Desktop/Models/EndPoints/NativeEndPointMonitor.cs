@@ -552,8 +552,8 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.EndPoints
         public IppEndPointMonitor(NativeDeliveryEndPoint endPoint)
             : base(endPoint, IPP_MONITOR_DLL_NAME, 30)
         {
-            StatusMessageKey = "ControlPanelText";
-            DeviceNameKey = "DeviceName";
+            StatusMessageKey = PrinterStatusConstants.CONTROL_PANEL_TEXT;
+            DeviceNameKey = PrinterStatusConstants.DEVICE_NAME;
             string ippPrintPath = endPoint.DeliveryAttributes.Properties.GetValue(IPP_PRINT_PATH) as string;
 
             // A missing or empty print path leaves the address empty rather than null.

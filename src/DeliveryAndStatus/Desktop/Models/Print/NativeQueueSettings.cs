@@ -52,7 +52,7 @@ namespace IXVEVO.DeliveryAndStatus.Desktop.Models.Print
             {
                 var processStartInfo = new ProcessStartInfo()
                 {
-                    Arguments = @"-PrintSettings=" + QuoteArgument(Queue.Name),
+                    Arguments = PRINT_SETTINGS_COMMAND_LINE + QuoteArgument(Queue.Name),
                     FileName = HP_EPRINT_EXE,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Normal
