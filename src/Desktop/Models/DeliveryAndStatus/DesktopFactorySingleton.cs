@@ -26,7 +26,7 @@ namespace IXVEVO.Desktop.Models.DeliveryAndStatus
         protected bool _registered;
 
         /// <summary>
-        /// the singleton for the dekstop factory singleton
+        /// the singleton for the desktop factory singleton
         /// </summary>
         protected static DesktopFactorySingleton _singleton;
 
